@@ -1,0 +1,20 @@
+using System.Text.Json.Serialization;
+
+namespace BriroNor.Core.Licensing;
+
+/// <summary>
+/// What a license unlocks.
+/// Serialized by name, not by integer.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter<LicenseEdition>))]
+public enum LicenseEdition
+{
+    /// <summary>Unactivated.</summary>
+    Demo,
+    /// <summary>
+    /// Members are written by name, so renaming one breaks JSON that was already stored.
+    /// </summary>
+    Personal,
+    Business,
+    Technician,
+}
