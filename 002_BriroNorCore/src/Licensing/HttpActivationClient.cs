@@ -51,6 +51,9 @@ public sealed class HttpActivationClient : IActivationClient {
         return reply ?? new Reply();
     }
 
+    /// <summary>
+    /// A null token or error is left out when written, so either may be absent.
+    /// </summary>
     internal sealed class Reply {
         [JsonPropertyName("token")] public string? Token { get; set; }
         [JsonPropertyName("error")] public string? Error { get; set; }

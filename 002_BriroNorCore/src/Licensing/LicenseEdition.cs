@@ -4,7 +4,7 @@ namespace BriroNor.Core.Licensing;
 
 /// <summary>
 /// What a license unlocks.
-/// Serialized by name, not by integer.
+/// Serialized by name, not by integer: editions are written by member name, so renaming a member breaks licenses already stored.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter<LicenseEdition>))]
 public enum LicenseEdition

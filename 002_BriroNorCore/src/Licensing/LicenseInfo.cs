@@ -14,6 +14,9 @@ public sealed class LicenseInfo
     [JsonPropertyName("n")] public string Licensee { get; set; } = "";
     [JsonPropertyName("e")] public LicenseEdition Edition { get; set; }
     [JsonPropertyName("i")] public DateOnly Issued { get; set; }
+    /// <summary>
+    /// Null means no expiry; nulls are left out when written, so the key is then absent.
+    /// </summary>
     [JsonPropertyName("x")] public DateOnly? Expires { get; set; }
     [JsonPropertyName("d")] public int? MaxPcs { get; set; }
 

@@ -3,14 +3,6 @@ using Microsoft.Win32;
 
 namespace BriroNor.Core.Licensing;
 
-/// <summary>One place a trial record can live. The trial counter reads every slot and
-/// writes every slot it can, so demo use is remembered even if some slots are lost.</summary>
-public interface ITrialSlot
-{
-    string? Read();
-    void Write(string record);
-}
-
 /// <summary>A record in a file.</summary>
 public sealed class FileTrialSlot : ITrialSlot
 {

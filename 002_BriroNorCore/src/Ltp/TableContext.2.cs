@@ -18,10 +18,10 @@ public sealed class TableContext {
     public TableContext(LtpNode node) {
         Node = node;
         _heap = new HeapOnNode(node);
-        if (_heap.ClientSig != HnClientSig.TC) throw new PstFormatException($"Node 0x{node.Nid:X} is not a table context (client signature 0x{_heap.ClientSig:X2}).");
+        if (_heap.ClientSig != HeapOnNode.ClientTC) throw new PstFormatException($"Node 0x{node.Nid:X} is not a table context (client signature 0x{_heap.ClientSig:X2}).");
 
         var info = _heap.Get(_heap.UserRoot);
-        if (info.Length < 22 || info[0] != HnClientSig.TC) throw new PstFormatException($"Node 0x{node.Nid:X} has an invalid TCINFO.");
+        if (info.Length < 22 || info[0] != HeapOnNode.ClientTC) throw new PstFormatException($"Node 0x{node.Nid:X} has an invalid TCINFO.");
         int cCols = info[1];
         GroupEnds = new ushort[4];
         // The four group ends are the cumulative offsets of the 4-, 2- and 1-byte groups and of

@@ -197,7 +197,7 @@ public static class PstRepairer
         {
             foreach (var (nid, old) in scan.StaleNodes)
             {
-                if (Nid.TypeOf(nid) is not (NidType.NormalMessage or NidType.AssociatedMessage)) continue;
+                if (Nid.TypeOf(nid) is not (NidType.NormalMessage or NidType.AssocMessage)) continue;
                 // A stale copy pointing at the same data as the live node holds nothing new and is
                 // skipped.
                 if (nodes.TryGetValue(nid, out var cur) && cur.BidData == old.BidData) continue;   // unchanged

@@ -19,9 +19,9 @@ public sealed class MessageContent
     public Dictionary<NamedProperty, PropValue> Named { get; } = new Dictionary<NamedProperty, PropValue>();
 
     /// <summary>Register and set a named property identified by a numeric id.</summary>
-    public void SetNamed(Guid propertySet, uint lid, PropValue value) => Named[new NamedProperty(propertySet, lid: lid, name: null)] = value;
+    public void SetNamed(Guid propertySet, uint lid, PropValue value) => Named[new NamedProperty(propertySet, Lid: lid, Name: null)] = value;
     /// <summary>Register and set a string-named property.</summary>
-    public void SetNamed(Guid propertySet, string name, PropValue value) => Named[new NamedProperty(propertySet, lid: null, name: name)] = value;
+    public void SetNamed(Guid propertySet, string name, PropValue value) => Named[new NamedProperty(propertySet, Lid: null, Name: name)] = value;
 }
 
 /// <summary>Attachment content; embedded messages and object data supported.</summary>

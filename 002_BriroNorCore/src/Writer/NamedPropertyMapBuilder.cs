@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Text;
 using BriroNor.Core.Ltp;
+using BriroNor.Core.Messaging;
 using BriroNor.Core.Ndb;
 
 namespace BriroNor.Core.Writer;
@@ -68,8 +69,8 @@ public sealed class NamedPropertyMapBuilder
     {
         // Indices 1 and 2 are never written to the GUID stream. The first custom set is stored at
         // position 0 and gets index 3.
-        if (set == PropertySets.Mapi) return 1;
-        if (set == PropertySets.PublicStrings) return 2;
+        if (set == NamedPropertyMap.PS_MAPI) return 1;
+        if (set == NamedPropertyMap.PS_PUBLIC_STRINGS) return 2;
         int i = _guids.IndexOf(set);
         if (i < 0)
         {

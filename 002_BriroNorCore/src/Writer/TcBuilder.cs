@@ -98,7 +98,7 @@ public sealed class TcBuilder
                 // leaves the cell zero and its bit clear.
                 if (!props.TryGet(tag.Id, out var val) || val.Type != tag.Type)
                     continue;
-                if (tag.Type.IsTcInline())
+                if (PropTypeInfo.IsTcInline(tag.Type))
                 {
                     // At most cellSize bytes are copied; shorter data leaves the rest of the cell
                     // zero.
@@ -204,5 +204,5 @@ public sealed class TcBuilder
     }
 
     /// <summary>Row-matrix cell width: inline width, or 4 for variable/heap-stored values.</summary>
-    internal static int CellSize(PropType t) => t.IsTcInline() ? t.FixedSize() : 4;
+    internal static int CellSize(PropType t) => PropTypeInfo.IsTcInline(t) ? PropTypeInfo.FixedSize(t) : 4;
 }
