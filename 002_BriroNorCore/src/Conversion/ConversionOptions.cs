@@ -34,7 +34,7 @@ public sealed class ConversionOptions
 /// </summary>
 public readonly record struct ConversionProgress(
     string Stage,
-    string Folder,
+    string? Folder,
     long ItemsDone,
     long ItemsTotal,
     long ItemsFailed,

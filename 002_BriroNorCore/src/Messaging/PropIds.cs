@@ -90,6 +90,13 @@ public static class PropIds
     public const ushort CommonViewsEntryId = 0x35E6;
     public const ushort FinderEntryId = 0x35E7;
 
+    /// <summary>The default folders of the other item kinds, recorded on the root folder.</summary>
+    public const ushort IpmAppointmentEntryId = 0x36D0;
+    public const ushort IpmContactEntryId = 0x36D1;
+    public const ushort IpmJournalEntryId = 0x36D2;
+    public const ushort IpmNoteEntryId = 0x36D3;
+    public const ushort IpmTaskEntryId = 0x36D4;
+
     public const ushort ContainerFlags = 0x3600;
     public const ushort FolderType = 0x3601;
     public const ushort ContentCount = 0x3602;
