@@ -16,7 +16,7 @@ public sealed class PreviewFolder
 
 public sealed class PreviewItem
 {
-    public required uint Nid { get; init; }
+    public uint Nid { get; init; }
     public string Subject { get; init; } = "";
     public string From { get; init; } = "";
     public DateTime? Date { get; init; }

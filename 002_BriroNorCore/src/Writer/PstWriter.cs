@@ -31,6 +31,7 @@ public sealed class PstWriter : IDisposable
         public PropertyBag Props { get; } = props;
         public List<uint> Children { get; } = [];
         public List<(uint Nid, PropertyBag Row)> Messages { get; } = [];
+        public List<(uint Nid, PropertyBag Row)> Associated { get; } = [];
     }
 
     readonly NdbWriter _ndb;
@@ -113,11 +114,12 @@ public sealed class PstWriter : IDisposable
         if (value.Id == PropIds.IpmSentMailEntryId) _validFolders |= 0x10;
     }
 
-    /// <summary>Writes a message into a folder.</summary>
-    public void AddMessage(uint folderNid, MessageContent content)
+    /// <summary>Writes a message into a folder; an associated (hidden) one goes into the folder's
+    /// associated-contents table.</summary>
+    public void AddMessage(uint folderNid, MessageContent content, bool associated = false)
     {
         var folder = _folders[folderNid];
-        uint nid = Nid.Make(NidType.NormalMessage, _nextMessage++);
+        uint nid = Nid.Make(associated ? NidType.AssocMessage : NidType.NormalMessage, _nextMessage++);
         var (node, props) = BuildMessage(content, new SubnodeIds());
         _ndb.AddNode(nid, node, folderNid);
 
@@ -125,7 +127,7 @@ public sealed class PstWriter : IDisposable
         foreach (var tag in ContentsColumns)
             if (props.TryGet(tag.Id, out var v) && v.Type == tag.Type) row.Set(v);
         row.Set(PropValue.FromInt32(PropIds.LtpParentNid, (int)folderNid));
-        folder.Messages.Add((nid, row));
+        (associated ? folder.Associated : folder.Messages).Add((nid, row));
     }
 
     /// <summary>The PC of a message with its recipient and attachment tables and attachment
@@ -237,6 +239,7 @@ public sealed class PstWriter : IDisposable
         for (int t = 0; t < 32; t++) highWater[t] = Nid.Make((NidType)t, 0x400);
         highWater[(int)NidType.NormalFolder] = Nid.Make(NidType.NormalFolder, _nextFolder);
         highWater[(int)NidType.NormalMessage] = Nid.Make(NidType.NormalMessage, _nextMessage);
+        highWater[(int)NidType.AssocMessage] = Nid.Make(NidType.AssocMessage, _nextMessage);
         _ndb.Finish(highWater);
     }
 
@@ -263,7 +266,9 @@ public sealed class PstWriter : IDisposable
         var contents = new TcBuilder(ContentsColumns);
         foreach (var (nid, row) in folder.Messages) contents.AddRow(nid, row);
         _ndb.AddNode(Nid.WithType(folder.Nid, NidType.ContentsTable), contents.Build(new SubnodeIds()));
-        _ndb.AddNode(Nid.WithType(folder.Nid, NidType.AssocContentsTable), new TcBuilder(AssocContentsColumns).Build(new SubnodeIds()));
+        var associated = new TcBuilder(AssocContentsColumns);
+        foreach (var (nid, row) in folder.Associated) associated.AddRow(nid, row);
+        _ndb.AddNode(Nid.WithType(folder.Nid, NidType.AssocContentsTable), associated.Build(new SubnodeIds()));
     }
 
     public void Dispose() => _ndb.Dispose();
