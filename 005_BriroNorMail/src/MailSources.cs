@@ -14,6 +14,11 @@ public interface IMailSource : IPreviewSource, IDisposable
     /// to the user at export rather than swallowed silently.</summary>
     IReadOnlyList<string> Warnings { get; }
 
+    string DisplayName { get; }
+
+    /// <summary>The ids of a folder's items, in the order they are listed.</summary>
+    IReadOnlyList<uint> ItemIds(uint folderId);
+
     /// <summary>What the HTML and PDF renderers print from the same source the PST
     /// writer reads, so all three agree on a message.</summary>
     MailDocument ReadDocument(uint itemId);

@@ -44,34 +44,34 @@ public static class MimeConverter
         using var body = BodyParts.Find(m);
         var subject = m.Subject ?? "";
         var topic = ConversationTopic(subject, out var topicPrefix);
-        p.Set(PropValue.FromString(Tags.PR_SUBJECT, subject));
-        p.Set(PropValue.FromString(Tags.PR_CONVERSATION_TOPIC, topic));
+        p.Set(PropValue.FromString(PropIds.Subject, subject));
+        p.Set(PropValue.FromString(PropIds.ConversationTopic, topic));
         if (topicPrefix.Length > 0) p.Set(PropValue.FromString(0x003D, topicPrefix)); // PR_SUBJECT_PREFIX
-        p.Set(PropValue.FromString(Tags.PR_MESSAGE_CLASS, "IPM.Note"));
+        p.Set(PropValue.FromString(PropIds.MessageClass, "IPM.Note"));
         // fallbackDate applies only when the Date header is absent or out of range.
         var sent = SentDate(m) ?? fallbackDate;
         // When there is no Received date, the sent date fills in, so delivery, creation and
         // modification times exist whenever any date is known.
         var received = ReceivedDate(m) ?? sent;
-        if (sent is DateTime s) p.Set(PropValue.FromTime(Tags.PR_CLIENT_SUBMIT_TIME, s));
+        if (sent is DateTime s) p.Set(PropValue.FromTime(PropIds.ClientSubmitTime, s));
         if (received is DateTime r)
         {
-            p.Set(PropValue.FromTime(Tags.PR_MESSAGE_DELIVERY_TIME, r));
-            p.Set(PropValue.FromTime(Tags.PR_LAST_MODIFICATION_TIME, r));
-            p.Set(PropValue.FromTime(Tags.PR_CREATION_TIME, r));
+            p.Set(PropValue.FromTime(PropIds.MessageDeliveryTime, r));
+            p.Set(PropValue.FromTime(PropIds.LastModificationTime, r));
+            p.Set(PropValue.FromTime(PropIds.CreationTime, r));
         }
         SetPeople(c, People(m.From).FirstOrDefault(), m.Sender is { } sender ? MailPerson.From(sender) : null,
             People(m.To), People(m.Cc), People(m.Bcc), People(m.ReplyTo));
         // MimeKit returns Message-ID without angle brackets, so they are added back for the stored
         // form.
-        if (!string.IsNullOrEmpty(m.MessageId)) p.Set(PropValue.FromString(Tags.PR_INTERNET_MESSAGE_ID, "<" + m.MessageId + ">"));
-        if (!string.IsNullOrEmpty(m.InReplyTo)) p.Set(PropValue.FromString(Tags.PR_IN_REPLY_TO_ID, "<" + m.InReplyTo + ">"));
-        if (m.References.Count > 0) p.Set(PropValue.FromString(Tags.PR_INTERNET_REFERENCES, string.Join(" ", m.References.Select(x => "<" + x + ">"))));
+        if (!string.IsNullOrEmpty(m.MessageId)) p.Set(PropValue.FromString(PropIds.InternetMessageId, "<" + m.MessageId + ">"));
+        if (!string.IsNullOrEmpty(m.InReplyTo)) p.Set(PropValue.FromString(PropIds.InReplyToId, "<" + m.InReplyTo + ">"));
+        if (m.References.Count > 0) p.Set(PropValue.FromString(PropIds.InternetReferences, string.Join(" ", m.References.Select(x => "<" + x + ">"))));
         // Transport headers belong only to the outer message. Nested copies leave them out.
-        if (depth == 0) p.Set(PropValue.FromString(Tags.PR_TRANSPORT_MESSAGE_HEADERS, HeaderText(m)));
-        p.Set(PropValue.FromInt32(Tags.PR_IMPORTANCE, Importance(m)));
-        p.Set(PropValue.FromInt32(Tags.PR_PRIORITY, m.Priority == MessagePriority.Urgent ? 1 : m.Priority == MessagePriority.NonUrgent ? -1 : 0));
-        p.Set(PropValue.FromInt32(Tags.PR_SENSITIVITY, Sensitivity(m)));
+        if (depth == 0) p.Set(PropValue.FromString(PropIds.TransportMessageHeaders, HeaderText(m)));
+        p.Set(PropValue.FromInt32(PropIds.Importance, Importance(m)));
+        p.Set(PropValue.FromInt32(PropIds.Priority, m.Priority == MessagePriority.Urgent ? 1 : m.Priority == MessagePriority.NonUrgent ? -1 : 0));
+        p.Set(PropValue.FromInt32(PropIds.Sensitivity, Sensitivity(m)));
         string? text = body.Text?.Text, html = body.Html?.Text;
         // TNEF bodies are used only when the MIME structure has neither a text nor an HTML body.
         if (html is null && text is null && body.Tnef is { } tn) { text = tn.TextBody; html = tn.HtmlBody; }
@@ -80,14 +80,14 @@ public static class MimeConverter
             // The HTML is written as UTF-8 bytes. The meta charset is rewritten to match, and
             // PR_INTERNET_CPID below declares the same code page.
             p.Set(PropValue.FromBinary(0x1013, Encoding.UTF8.GetBytes(DeclareUtf8(html)))); // PR_HTML
-            p.Set(PropValue.FromInt32(Tags.PR_INTERNET_CPID, Utf8CodePage));
+            p.Set(PropValue.FromInt32(PropIds.InternetCodepage, Utf8CodePage));
             p.Set(PropValue.FromInt32(0x1016, 3)); // PR_NATIVE_BODY_INFO: html
         }
         else p.Set(PropValue.FromInt32(0x1016, 1)); // PR_NATIVE_BODY_INFO: plain text
         // PR_BODY is always set. With only HTML, it is converted to text; with no body at all, it
         // is empty.
-        p.Set(PropValue.FromString(Tags.PR_BODY, text ?? (html is not null ? BodyExtractor.HtmlToText(html) : "")));
-        p.Set(PropValue.FromInt32(Tags.PR_MESSAGE_FLAGS, isRead ? 0x0001 : 0));
+        p.Set(PropValue.FromString(PropIds.Body, text ?? (html is not null ? BodyExtractor.HtmlToText(html) : "")));
+        p.Set(PropValue.FromInt32(PropIds.MessageFlags, isRead ? 0x0001 : 0));
         foreach (var entity in body.Attachments)
             AddAttachment(c, entity, html, depth);
         if (body.Tnef is { } tnef)
@@ -99,16 +99,16 @@ public static class MimeConverter
     private static IEnumerable<MailPerson> People(InternetAddressList list) => list.Mailboxes.Select(MailPerson.From);
 
     /// <summary>Writes the author, sender, recipient and reply-to address properties.</summary>
-    public static void SetPeople(MessageContent content, MailPerson from, MailPerson? sender,
+    public static void SetPeople(MessageContent content, MailPerson? from, MailPerson? sender,
         IEnumerable<MailPerson> to, IEnumerable<MailPerson> cc, IEnumerable<MailPerson> bcc,
         IEnumerable<MailPerson> replyTo)
     {
         var p = content.Properties;
         sender ??= from; // RFC 5322 Sender omitted → sender is the author
-        SetPerson(p, from, Tags.PR_SENT_REPRESENTING_NAME, Tags.PR_SENT_REPRESENTING_EMAIL_ADDRESS,
-            Tags.PR_SENT_REPRESENTING_ADDRTYPE, Tags.PR_SENT_REPRESENTING_ENTRYID, Tags.PR_SENT_REPRESENTING_SEARCH_KEY);
-        SetPerson(p, sender, Tags.PR_SENDER_NAME, Tags.PR_SENDER_EMAIL_ADDRESS, Tags.PR_SENDER_ADDRTYPE,
-            Tags.PR_SENDER_ENTRYID, Tags.PR_SENDER_SEARCH_KEY);
+        SetPerson(p, from, PropIds.SentRepresentingName, PropIds.SentRepresentingEmailAddress,
+            PropIds.SentRepresentingAddressType, PropIds.SentRepresentingEntryId, PropIds.SentRepresentingSearchKey);
+        SetPerson(p, sender, PropIds.SenderName, PropIds.SenderEmailAddress, PropIds.SenderAddressType,
+            PropIds.SenderEntryId, PropIds.SenderSearchKey);
         // Clearing first lets SetPeople be called again on the same content without duplicating
         // recipients.
         content.Recipients.Clear();
@@ -120,16 +120,16 @@ public static class MimeConverter
         var replies = replyTo.Where(r => r.AddressType.Length > 0).ToList();
         // These are removed before rewriting, so a repeat call with no usable reply-to leaves no
         // stale values.
-        p.Remove(Tags.PR_REPLY_RECIPIENT_NAMES);
-        p.Remove(Tags.PR_REPLY_RECIPIENT_ENTRIES);
+        p.Remove(PropIds.ReplyRecipientNames);
+        p.Remove(PropIds.ReplyRecipientEntries);
         if (replies.Count > 0)
         {
-            p.Set(PropValue.FromBinary(Tags.PR_REPLY_RECIPIENT_ENTRIES, Addressing.FlatEntryList(replies)));
-            p.Set(PropValue.FromString(Tags.PR_REPLY_RECIPIENT_NAMES, string.Join(";", replies.Select(r => r.DisplayName))));
+            p.Set(PropValue.FromBinary(PropIds.ReplyRecipientEntries, Addressing.FlatEntryList(replies)));
+            p.Set(PropValue.FromString(PropIds.ReplyRecipientNames, string.Join(";", replies.Select(r => r.DisplayName))));
         }
     }
 
-    private static void SetPerson(BriroNor.Core.Ltp.PropertyBag p, MailPerson person, ushort name, ushort email,
+    private static void SetPerson(BriroNor.Core.Ltp.PropertyBag p, MailPerson? person, ushort name, ushort email,
         ushort type, ushort entryId, ushort searchKey)
     {
         // All five tags are cleared first. A call with an empty or null person therefore removes
@@ -150,23 +150,23 @@ public static class MimeConverter
         {
             if (pr.IsEmpty) continue;
             var p = new BriroNor.Core.Ltp.PropertyBag();
-            p.Set(PropValue.FromInt32(Tags.PR_RECIPIENT_TYPE, type));
-            p.Set(PropValue.FromString(Tags.PR_DISPLAY_NAME, pr.DisplayName));
+            p.Set(PropValue.FromInt32(PropIds.RecipientType, type));
+            p.Set(PropValue.FromString(PropIds.DisplayName, pr.DisplayName));
             // The same display name is written to both name properties.
             p.Set(PropValue.FromString(0x39FF, pr.DisplayName)); // PR_7BIT_DISPLAY_NAME
-            p.Set(PropValue.FromInt32(Tags.PR_OBJECT_TYPE, 6));
+            p.Set(PropValue.FromInt32(PropIds.ObjectType, 6));
             p.Set(PropValue.FromInt32(0x3900, 0)); // PR_DISPLAY_TYPE
             p.Set(PropValue.FromBool(0x0E0F, false)); // PR_RESPONSIBILITY
             p.Set(PropValue.FromBool(0x3A40, false)); // PR_SEND_RICH_INFO
             if (pr.AddressType.Length > 0)
             {
-                p.Set(PropValue.FromString(Tags.PR_ADDRTYPE, pr.AddressType));
-                p.Set(PropValue.FromString(Tags.PR_EMAIL_ADDRESS, pr.Address));
+                p.Set(PropValue.FromString(PropIds.AddressType, pr.AddressType));
+                p.Set(PropValue.FromString(PropIds.EmailAddress, pr.Address));
                 // The SMTP address property is only set for SMTP addresses; other address types
                 // carry only PR_EMAIL_ADDRESS.
-                if (pr.AddressType == "SMTP") p.Set(PropValue.FromString(Tags.PR_SMTP_ADDRESS, pr.Address));
-                p.Set(PropValue.FromBinary(Tags.PR_ENTRYID, Addressing.OneOffEntryId(pr.DisplayName, pr.AddressType, pr.Address)));
-                p.Set(PropValue.FromBinary(Tags.PR_SEARCH_KEY, Addressing.SearchKey(pr.AddressType, pr.Address)));
+                if (pr.AddressType == "SMTP") p.Set(PropValue.FromString(PropIds.SmtpAddress, pr.Address));
+                p.Set(PropValue.FromBinary(PropIds.EntryId, Addressing.OneOffEntryId(pr.DisplayName, pr.AddressType, pr.Address)));
+                p.Set(PropValue.FromBinary(PropIds.SearchKey, Addressing.SearchKey(pr.AddressType, pr.Address)));
             }
             content.Recipients.Add(p);
         }
@@ -181,9 +181,9 @@ public static class MimeConverter
         if (entity is MessagePart mp && mp.Message is { } nested && depth < MaxEmbeddingDepth)
         {
             a.EmbeddedMessage = ToPst(nested, isRead: true, depth + 1);
-            p.Set(PropValue.FromInt32(Tags.PR_ATTACH_METHOD, Tags.ATTACH_EMBEDDED_MSG));
-            p.Set(PropValue.FromString(Tags.PR_DISPLAY_NAME, string.IsNullOrWhiteSpace(nested.Subject) ? "Attached message" : nested.Subject!));
-            p.Set(PropValue.FromString(Tags.PR_ATTACH_MIME_TAG, "message/rfc822"));
+            p.Set(PropValue.FromInt32(PropIds.AttachMethod, (int)AttachMethod.EmbeddedMessage));
+            p.Set(PropValue.FromString(PropIds.DisplayName, string.IsNullOrWhiteSpace(nested.Subject) ? "Attached message" : nested.Subject!));
+            p.Set(PropValue.FromString(PropIds.AttachMimeTag, "message/rfc822"));
             content.Attachments.Add(a);
             return;
         }
@@ -191,21 +191,21 @@ public static class MimeConverter
         // Position is 1-based and counts every earlier attachment, embedded messages included, so
         // fallback names run attachment1, attachment2 and so on.
         var name = AttachmentName(entity, content.Attachments.Count + 1);
-        p.Set(PropValue.FromInt32(Tags.PR_ATTACH_METHOD, Tags.ATTACH_BY_VALUE));
-        p.Set(PropValue.FromBinary(Tags.PR_ATTACH_DATA_BIN, data));
-        p.Set(PropValue.FromString(Tags.PR_ATTACH_FILENAME_W, name));
-        p.Set(PropValue.FromString(Tags.PR_ATTACH_LONG_FILENAME_W, name));
-        p.Set(PropValue.FromString(Tags.PR_DISPLAY_NAME, name));
-        if (Path.GetExtension(name) is { Length: > 0 } ext) p.Set(PropValue.FromString(Tags.PR_ATTACH_EXTENSION_W, ext));
-        p.Set(PropValue.FromString(Tags.PR_ATTACH_MIME_TAG, entity.ContentType.MimeType));
+        p.Set(PropValue.FromInt32(PropIds.AttachMethod, (int)AttachMethod.ByValue));
+        p.Set(PropValue.FromBinary(PropIds.AttachDataBinary, data));
+        p.Set(PropValue.FromString(PropIds.AttachFilename, name));
+        p.Set(PropValue.FromString(PropIds.AttachLongFilename, name));
+        p.Set(PropValue.FromString(PropIds.DisplayName, name));
+        if (Path.GetExtension(name) is { Length: > 0 } ext) p.Set(PropValue.FromString(PropIds.AttachExtension, ext));
+        p.Set(PropValue.FromString(PropIds.AttachMimeTag, entity.ContentType.MimeType));
         if (!string.IsNullOrEmpty(entity.ContentId))
         {
-            p.Set(PropValue.FromString(Tags.PR_ATTACH_CONTENT_ID_W, entity.ContentId));
+            p.Set(PropValue.FromString(PropIds.AttachContentId, entity.ContentId));
             // Only parts whose Content-ID appears as "cid:" in the HTML are hidden. An image with
             // a Content-ID that the HTML never uses stays visible.
             if (IsReferenced(entity, html))
             {
-                p.Set(PropValue.FromBool(Tags.PR_ATTACHMENT_HIDDEN, true));
+                p.Set(PropValue.FromBool(PropIds.AttachmentHidden, true));
                 // Together with the hidden flag, this marks the part as one the HTML body
                 // references by cid, rather than a visible attachment.
                 p.Set(PropValue.FromInt32(0x3714, 4)); // PR_ATTACH_FLAGS
@@ -299,10 +299,10 @@ public static class MimeConverter
         foreach (var a in attachments)
         {
             n++;
-            var html = body.Html?.Text ?? body.Tnef?.HtmlBody;
+            var htmlBody = body.Html?.Text ?? body.Tnef?.HtmlBody;
             // The HTML fallback order here matches HasVisibleAttachments, so the list row and the
             // preview agree on what counts as an attachment.
-            if (IsReferenced(a, html)) continue; // cid image: render in place, not an attachment chip
+            if (IsReferenced(a, htmlBody)) continue; // cid image: render in place, not an attachment chip
             detail.Attachments.Add(new PreviewAttachment
             {
                 FileName = AttachmentName(a, n),
@@ -499,7 +499,7 @@ public static class MimeConverter
 
     private sealed class TnefContent : IDisposable
     {
-        private TnefConversionResult? _conversion;
+        private MimeMessage? _conversion;
         public List<MimeEntity> Attachments = [];
         public string? TextBody;
         public string? HtmlBody;
@@ -513,10 +513,8 @@ public static class MimeConverter
             {
                 // Only the listed exception types mark the winmail part as unreadable; any other
                 // exception propagates.
-                using var tnef = part.LoadTnefMessage();
-                var conversion = tnef.ConvertToMime();
-                var m = conversion.Message;
-                return new TnefContent { _conversion = conversion, TextBody = m.TextBody, HtmlBody = m.HtmlBody, Attachments = [.. m.Attachments] };
+                var m = part.ConvertToMessage();
+                return new TnefContent { _conversion = m, TextBody = m.TextBody, HtmlBody = m.HtmlBody, Attachments = [.. m.Attachments] };
             }
             catch (Exception e) when (e is TnefException or FormatException or ArgumentException or InvalidOperationException)
             {

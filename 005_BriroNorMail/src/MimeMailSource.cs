@@ -93,9 +93,17 @@ public abstract class MimeMailSource : IPstSource, IMailSource
     }
 
     /// <summary>Builds the final preview tree from the raw folder trees, dropping
-    /// empty folders unless keepEmpty is set.</summary>
-    protected void Seal(IEnumerable<FolderBuilder> topFolders, bool keepEmpty = true)
+    /// empty folders unless keepEmpty is set. sortByDate lists each folder newest first by
+    /// the date given to AddItem; items without one follow in the order they were added.</summary>
+    protected void Seal(IEnumerable<FolderBuilder> topFolders, bool keepEmpty = true, bool sortByDate = false)
     {
+        if (sortByDate)
+            foreach (var list in _itemsByFolder.Values)
+            {
+                var sorted = list.OrderByDescending(i => _fallbackDates.TryGetValue(i.Nid, out var d) ? d : DateTime.MinValue).ToList();
+                list.Clear();
+                list.AddRange(sorted);
+            }
         // Replaced rather than cleared so Seal can run again without duplicating children. It
         // keeps the same id so ids already handed out stay valid.
         RootFolder = new PreviewFolder { Nid = RootFolder.Nid, Name = DisplayName };

@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using System.Diagnostics;
 using BriroNor.Core.Conversion;
 using BriroNor.Core.Ltp;
+using BriroNor.Core.Messaging;
 using BriroNor.Core.Preview;
 using BriroNor.Core.Writer;
 
@@ -207,7 +208,7 @@ public static class PstExporter
             { _trashUsed = true; return nidTrash; }
 
             var bag = new PropertyBag();
-            bag.Set(PropValue.FromString(PropTag.PR_CONTAINER_CLASS, folder.ContainerClass ?? "IPF.Note"));
+            bag.Set(PropValue.FromString(PropIds.ContainerClass, folder.ContainerClass ?? "IPF.Note"));
             // A blank name would give an unnamed folder, so "Untitled" is used instead.
             uint nid = writer.CreateFolder(parentNid, string.IsNullOrWhiteSpace(folder.Name) ? "Untitled" : folder.Name, bag);
 
@@ -230,7 +231,7 @@ public static class PstExporter
             if (underRoot && !_sentSet && Is(folder.Name, SentNames))
             {
                 _sentSet = true;
-                writer.SetStoreProperty(PropValue.FromBinary(PropTag.PR_IPM_SENTMAIL_ENTRYID, writer.EntryIdFor(nid)));
+                writer.SetStoreProperty(PropValue.FromBinary(PropIds.IpmSentMailEntryId, writer.EntryIdFor(nid)));
             }
 
             return nid;
@@ -245,11 +246,11 @@ public static class PstExporter
         /// </summary>
         private static readonly Dictionary<string, ushort> DefaultFolderProps = new(StringComparer.OrdinalIgnoreCase)
         {
-            ["IPF.Appointment"] = PropTag.PR_IPM_APPOINTMENT_ENTRYID,
-            ["IPF.Contact"] = PropTag.PR_IPM_CONTACT_ENTRYID,
-            ["IPF.Journal"] = PropTag.PR_IPM_JOURNAL_ENTRYID,
-            ["IPF.StickyNote"] = PropTag.PR_IPM_NOTE_ENTRYID,
-            ["IPF.Task"] = PropTag.PR_IPM_TASK_ENTRYID,
+            ["IPF.Appointment"] = PropIds.IpmAppointmentEntryId,
+            ["IPF.Contact"] = PropIds.IpmContactEntryId,
+            ["IPF.Journal"] = PropIds.IpmJournalEntryId,
+            ["IPF.StickyNote"] = PropIds.IpmNoteEntryId,
+            ["IPF.Task"] = PropIds.IpmTaskEntryId,
         };
     }
 }

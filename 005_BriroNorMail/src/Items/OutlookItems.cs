@@ -1,5 +1,6 @@
 using System.Text;
 using BriroNor.Core.Ltp;
+using BriroNor.Core.Messaging;
 using BriroNor.Core.Preview;
 using BriroNor.Core.Writer;
 
@@ -51,7 +52,7 @@ public static class OutlookItems
         p.Set(PropValue.FromTime(EndDate, end));
         if (a.Private)
         {
-            p.Set(PropValue.FromInt32(PropTag.Sensitivity, 2));   // Private
+            p.Set(PropValue.FromInt32(PropIds.Sensitivity, 2));   // Private
         }
 
         // The Appointment and Common properties Outlook's calendar binds to.
@@ -444,7 +445,7 @@ public static class OutlookItems
     {
         var m = NewItem("IPM.Task", t.Subject, t.Body, t.Modified, t.Categories);
         // Importance outside 0..2 is clamped. For example, 5 becomes 2 and -1 becomes 0.
-        m.Properties.Set(PropValue.FromInt32(PropTag.Importance, Math.Clamp(t.Importance, 0, 2)));
+        m.Properties.Set(PropValue.FromInt32(PropIds.Importance, Math.Clamp(t.Importance, 0, 2)));
 
         // Completion is driven only by the presence of a completed time: status 2, 100 percent and
         // the complete flag, or 0, 0 percent and false.
@@ -517,7 +518,7 @@ public static class OutlookItems
         {
             // Written after NewItem, which already put the modified time into CreationTime, so a
             // known creation time takes its place.
-            m.Properties.Set(PropValue.FromTime(PropTag.CreationTime, created));
+            m.Properties.Set(PropValue.FromTime(PropIds.CreationTime, created));
         }
         m.SetNamed(PropertySets.Note, 0x8B00, PropValue.FromInt32(0, 3)); // Color: yellow
         m.SetNamed(PropertySets.Note, 0x8B02, PropValue.FromInt32(0, 200)); // Width
@@ -565,25 +566,25 @@ public static class OutlookItems
     {
         var m = new MessageContent();
         var p = m.Properties;
-        p.Set(PropValue.FromString(PropTag.MessageClass, messageClass));
-        p.Set(PropValue.FromString(PropTag.Subject, subject));
+        p.Set(PropValue.FromString(PropIds.MessageClass, messageClass));
+        p.Set(PropValue.FromString(PropIds.Subject, subject));
         p.Set(PropValue.FromString(0x0E1D, subject));
-        p.Set(PropValue.FromString(PropTag.ConversationTopic, subject));
+        p.Set(PropValue.FromString(PropIds.ConversationTopic, subject));
         // The body is always present, empty when the caller gave none.
-        p.Set(PropValue.FromString(PropTag.Body, body?.Trim() ?? ""));
+        p.Set(PropValue.FromString(PropIds.Body, body?.Trim() ?? ""));
         p.Set(PropValue.FromInt32(0x0E07, 1));   // message flags: read
         if (modified is not null)
         {
             var local = modified.Value;
             // The one modified time also serves as the creation time. Both are skipped when it is
             // null.
-            p.Set(PropValue.FromTime(PropTag.CreationTime, local));
+            p.Set(PropValue.FromTime(PropIds.CreationTime, local));
             p.Set(PropValue.FromTime(0x3008, local));   // last modification time
         }
         // Categories are written only when there is at least one, as the Keywords named property.
         if (categories.Count > 0)
         {
-            m.SetNamed(PropertySets.PublicStrings, "Keywords",
+            m.SetNamed(NamedPropertyMap.PS_PUBLIC_STRINGS, "Keywords",
                 PropValue.FromMultiString(0, categories.ToList()));
         }
         return m;

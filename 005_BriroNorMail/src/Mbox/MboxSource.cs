@@ -137,6 +137,21 @@ public sealed class MboxSource : MimeMailSource
         }
     }
 
+    /// <summary>Whether a file is a mailbox: its first line that is not blank is an mbox
+    /// "From " separator.</summary>
+    public static bool LooksLikeMbox(string path)
+    {
+        try
+        {
+            using var reader = new StreamReader(OpenRead(path));
+            var buffer = new char[4096];
+            int read = reader.ReadBlock(buffer, 0, buffer.Length);
+            var first = new string(buffer, 0, read).TrimStart('\uFEFF', '\r', '\n', ' ', '\t');
+            return first.StartsWith("From ", StringComparison.Ordinal);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
+    }
+
     static bool IsAppleBundle(string dir) =>
         dir.EndsWith(".mbox", StringComparison.OrdinalIgnoreCase) &&
         File.Exists(Path.Combine(dir, "mbox")) && LooksLikeMbox(Path.Combine(dir, "mbox"));
@@ -181,7 +196,7 @@ public sealed class MboxSource : MimeMailSource
         try
         {
             using var stream = OpenRead(file);
-            var parser = new MimeParser(stream, MimeFormat.Mbox, MimeContentStorage.Memory);
+            var parser = new MimeParser(stream, MimeFormat.Mbox, persistent: false);
             while (!parser.IsEndOfStream)
             {
                 ct.ThrowIfCancellationRequested();

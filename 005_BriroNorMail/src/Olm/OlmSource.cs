@@ -211,8 +211,8 @@ public sealed class OlmSource : MimeMailSource
                 // that entry.
                 var id = AddItem(folder, message, entry.Length,
                     isRead: IsTrue(Value(email, "OPFMessageGetIsRead")),
-                    received: Time(email, "OPFMessageCopyReceivedTime"),
-                    displaySender: sender);
+                    fallbackDate: Time(email, "OPFMessageCopyReceivedTime"),
+                    from: sender);
                 // The position in the entry is stored, not the element. Load, ReadForPst and the
                 // previews parse the entry again and use this index, so the order of <email>
                 // elements must stay the same between reads.
@@ -264,9 +264,8 @@ public sealed class OlmSource : MimeMailSource
         var message = BuildMessage(archive, email, loadAttachments: true);
         var state = IsTrue(Value(email, "OPFMessageGetIsRead"));
 
-        // Attachments are kept as MIME parts only for messages with their own source. Rebuilt
-        // messages go through the converter's default handling of attachments.
-        var content = MimeConverter.ToPst(message, state, keepAttachments: mime);
+        // Both kinds of message go through the converter's handling of attachments.
+        var content = MimeConverter.ToPst(message, state);
         var properties = content.Properties;
         if (!mime)
         {
@@ -275,7 +274,7 @@ public sealed class OlmSource : MimeMailSource
             var actual = People(email, "OPFMessageCopySenderAddress").FirstOrDefault();
             // When the record has both a From and a Sender address, From is the author and Sender
             // becomes sent-on-behalf. With only a Sender, that address is used as From.
-            MimeConverter.SetPeople(content, from: sender ?? actual, sentOnBehalf: sender is not null ? actual : null,
+            MimeConverter.SetPeople(content, from: sender ?? actual, sender: sender is not null ? actual : null,
                 to: People(email, "OPFMessageCopyToAddresses"),
                 cc: People(email, "OPFMessageCopyCCAddresses"),
                 bcc: People(email, "OPFMessageCopyBCCAddresses"),
@@ -284,9 +283,9 @@ public sealed class OlmSource : MimeMailSource
         // the received time as delivery, creation and modification time
         if (_received.TryGetValue(itemId, out var when))
         {
-            properties.Set(PropValue.FromTime((ushort)PropertyId.PR_MESSAGE_DELIVERY_TIME, when));
-            properties.Set(PropValue.FromTime((ushort)PropertyId.PR_CREATION_TIME, when));
-            properties.Set(PropValue.FromTime((ushort)PropertyId.PR_LAST_MODIFICATION_TIME, when));
+            properties.Set(PropValue.FromTime(PropIds.MessageDeliveryTime, when));
+            properties.Set(PropValue.FromTime(PropIds.CreationTime, when));
+            properties.Set(PropValue.FromTime(PropIds.LastModificationTime, when));
         }
         // the thread ids Outlook uses to put a reply into the right conversation
         var thread = Value(email, "OPFMessageCopyThreadIndex");
@@ -294,7 +293,7 @@ public sealed class OlmSource : MimeMailSource
         {
             // The thread index is stored as base64. A value that does not decode is skipped, and
             // the message is kept without a conversation index.
-            try { properties.Set(PropValue.FromBinary((ushort)PropertyId.PR_CONVERSATION_INDEX, Convert.FromBase64String(thread))); }
+            try { properties.Set(PropValue.FromBinary(PropIds.ConversationIndex, Convert.FromBase64String(thread))); }
             catch (FormatException) { }
         }
         return content;

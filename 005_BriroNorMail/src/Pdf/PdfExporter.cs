@@ -223,10 +223,10 @@ public static class PdfExporter
                     // Attachments are written only after the message PDF, so an attachment folder
                     // never exists without its PDF.
                     var n = await SaveAttachmentsAsync(doc, Path.Combine(folderPath, baseName + " - attachments")).ConfigureAwait(false);
-                    if (n > 0) lock (_lock) _result.AttachmentsSaved += n;
+                    if (n > 0) lock (_lock) _result.Attachments += n;
                 }
 
-                lock (_lock) _result.PdfsWritten++;
+                lock (_lock) _result.Items++;
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {

@@ -85,7 +85,7 @@ public sealed class PdfRenderer : IAsyncDisposable
     public static async Task<PdfRenderer> StartAsync(int tabs = 4, string? browserPath = null, CancellationToken ct = default)
     {
         browserPath ??= FindBrowser() ?? throw new DevToolsException(
-            "Microsoft Edge was not found. It is needed to create the PDF files; install it from microsoft.com/edge.", hasResponded: false);
+            "Microsoft Edge was not found. It is needed to create the PDF files; install it from microsoft.com/edge.", connectionLost: false);
         // Between 1 and 16 tabs. A value of 0 or less still opens one tab.
         tabs = Math.Clamp(tabs, 1, 16);
 
@@ -113,7 +113,7 @@ public sealed class PdfRenderer : IAsyncDisposable
             psi.ArgumentList.Add(arg);
 
         Process browser;
-        try { browser = Process.Start(psi) ?? throw new DevToolsException("Microsoft Edge could not be started.", hasResponded: false); }
+        try { browser = Process.Start(psi) ?? throw new DevToolsException("Microsoft Edge could not be started.", connectionLost: false); }
         catch (System.ComponentModel.Win32Exception ex) { throw new DevToolsException("Microsoft Edge could not be started: " + ex.Message, false); }
 
         // The job may be null, in which case the browser is not tied to this process's lifetime.
@@ -165,7 +165,7 @@ public sealed class PdfRenderer : IAsyncDisposable
 
             await Task.Delay(50, ct).ConfigureAwait(false);
         }
-        throw new DevToolsException("Microsoft Edge did not start in time.", hasResponded: false);
+        throw new DevToolsException("Microsoft Edge did not start in time.", connectionLost: false);
     }
 
     // Creates a page, takes it over (flattened session), seals it and returns it to the pool.

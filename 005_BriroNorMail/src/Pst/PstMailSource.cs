@@ -55,9 +55,9 @@ public sealed class PstMailSource : IMailSource, IPreviewSource, IDisposable
         var doc = new MailDocument
         {
             Subject = m.Subject,
-            From = Person(row.GetString(PropTag.PR_SENT_REPRESENTING_NAME_W) ?? m.SenderName,
-                          row.GetString(PropTag.PR_SENT_REPRESENTING_SMTP_ADDRESS_W) ?? row.GetString(PropTag.PR_SENDER_SMTP_ADDRESS_W) ?? row.GetString(PropTag.PR_SENT_REPRESENTING_EMAIL_ADDRESS_W) ?? m.SenderEmail),
-            Date = row.GetTime(PropTag.PR_CLIENT_SUBMIT_TIME) ?? m.DeliveryTime,
+            From = Person(row.GetString(PropIds.SentRepresentingName) ?? m.SenderName,
+                          row.GetString(PropIds.SentRepresentingSmtpAddress) ?? row.GetString(PropIds.SenderSmtpAddress) ?? row.GetString(PropIds.SentRepresentingEmailAddress) ?? m.SenderEmail),
+            Date = row.GetTime(PropIds.ClientSubmitTime) ?? m.DeliveryTime,
             Html = body,
             Text = body == null ? BodyExtractor.GetText(m) : null,
         };
@@ -108,11 +108,11 @@ public sealed class PstMailSource : IMailSource, IPreviewSource, IDisposable
         var cc = new List<string>();
         foreach (var r in m.Recipients())
         {
-            string person = Person(r.GetString(PropTag.PR_DISPLAY_NAME_W), r.GetString(PropTag.PR_SMTP_ADDRESS_W) ?? r.GetString(PropTag.PR_EMAIL_ADDRESS_W));
+            string person = Person(r.GetString(PropIds.DisplayName), r.GetString(PropIds.SmtpAddress) ?? r.GetString(PropIds.EmailAddress));
             // A recipient with neither name nor usable address is not listed.
             if (person.Length == 0) continue;
             // A recipient without a type is treated as To.
-            switch (r.GetInt32(PropTag.PR_RECIPIENT_TYPE) ?? MapiTypes.MAPI_TO)
+            switch (r.GetInt32(PropIds.RecipientType) ?? MapiTypes.MAPI_TO)
             {
                 case MapiTypes.MAPI_TO: to.Add(person); break;
                 case MapiTypes.MAPI_CC: cc.Add(person); break;
@@ -122,8 +122,8 @@ public sealed class PstMailSource : IMailSource, IPreviewSource, IDisposable
 
         // The display strings are used only when no recipient of that kind was found, e.g. when
         // the recipient table is empty.
-        doc.To = to.Count > 0 ? string.Join("; ", to) : (m.Properties.GetString(PropTag.PR_DISPLAY_TO) ?? "");
-        doc.Cc = cc.Count > 0 ? string.Join("; ", cc) : (m.Properties.GetString(PropTag.PR_DISPLAY_CC) ?? "");
+        doc.To = to.Count > 0 ? string.Join("; ", to) : (m.Properties.GetString(PropIds.DisplayTo) ?? "");
+        doc.Cc = cc.Count > 0 ? string.Join("; ", cc) : (m.Properties.GetString(PropIds.DisplayCc) ?? "");
     }
 
     /// <summary>"Name &lt;addr&gt;", with the address dropped when it is really an X500 DN.</summary>
@@ -137,4 +137,11 @@ public sealed class PstMailSource : IMailSource, IPreviewSource, IDisposable
     }
 
     public void Dispose() => _session.Dispose();
+}
+
+/// <summary>Values of PR_RECIPIENT_TYPE.</summary>
+internal static class MapiTypes
+{
+    public const int MAPI_TO = 1;
+    public const int MAPI_CC = 2;
 }
