@@ -42,6 +42,9 @@ public interface IMailTool
     MailOutput Output => MailOutput.Pst;
 }
 
+/// <summary>What a tool writes: a new PST file, or a folder of PDF files.</summary>
+public enum MailOutput { Pst, Pdf }
+
 /// <summary>One mail tool's Avalonia shell.</summary>
 public class MailToolApp : Avalonia.Application
 {

@@ -60,7 +60,7 @@ public class MailTests : IDisposable
         Assert.Contains(source.GetItems(inbox.Nid), i => i.Subject == "Apple mail" && i.IsRead);
 
         var output = Path.Combine(_dir, "out.pst");
-        var result = PstExporter.Export((BriroNor.Core.Writer.IPstSource)source, output, new MailExportOptions { MaxItemsPerFolder = 1 });
+        var result = PstExporter.Export((IPstSource)source, output, new MailExportOptions { MaxItemsPerFolder = 1 });
         Assert.Equal(1, result.SkippedByLimit);
         Assert.Equal(3, result.Items);
 

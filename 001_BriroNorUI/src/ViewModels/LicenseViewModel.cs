@@ -23,10 +23,10 @@ public sealed partial class LicenseViewModel : ObservableObject
             : new HttpActivationClient(brand.ActivationUrl);
         // With no public key configured, a fresh key pair is generated and its public half used.
         var publicKey = string.IsNullOrEmpty(brand.PublicKey)
-            ? Convert.ToBase64String(LicenseManager.CreateKeyPair().Public)
+            ? Convert.ToBase64String(LicenseManager.CreateKeyPair().publicKeySpki)
             : brand.PublicKey;
         _licenses = new LicenseManager(brand.ProductCode, publicKey,
-            brand.ActivationPublicKey, brand.DataDirectory, activationClient: client);
+            brand.ActivationPublicKey, brand.DataDirectory, client: client);
         _trial = trial ?? TrialCounter.ForThisPc(brand.ProductCode, brand.LocalDataDirectory);
         License = _licenses.Current();
     }

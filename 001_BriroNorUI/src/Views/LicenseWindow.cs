@@ -11,6 +11,13 @@ public sealed class LicenseWindow : DialogWindow
     private readonly LicenseViewModel _vm;
     private readonly TextBlock _status;
 
+    public LicenseWindow(LicenseViewModel vm) : base("License", 540)
+    {
+        _vm = vm;
+        _status = new TextBlock { TextWrapping = TextWrapping.Wrap, IsVisible = false };
+        Content = vm.License.IsLicensed ? LicensedPage() : PurchasePage();
+    }
+
     private Control PurchasePage()
     {
         var brand = _vm.Brand;

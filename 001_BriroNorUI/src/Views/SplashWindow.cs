@@ -93,7 +93,7 @@ public sealed class SplashWindow : Window
                         Spacing = 18,
                         Children =
                         {
-                            new Svg(new Uri("avares://BriroNor.UI/"))
+                            new Avalonia.Svg.Skia.Svg(new Uri("avares://BriroNor.UI/"))
                             {
                                 // The path is resolved against the base URI given above, so it
                                 // points at the logo packaged as an asset of BriroNor.UI.

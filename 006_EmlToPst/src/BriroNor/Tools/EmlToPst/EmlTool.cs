@@ -46,7 +46,7 @@ internal sealed class EmlTool : IMailTool
     /// <summary>
     /// Both extensions go to the picker filter, so .eml and .emlx files show up side by side.
     /// </summary>
-    public (string Description, string[] Patterns) FileType =>
+    public (string Name, string[] Patterns) FileType =>
         ("Email files", ["*.eml", "*.emlx"]);
 
     /// <summary>

@@ -19,7 +19,7 @@ internal sealed class MboxTool : IMailTool
     public string DropText => "Drag and drop MBOX files or folders here";
 
     // "*" folds in the mailbox files that have no extension.
-    public (string Name, string[] Globs) FileType =>
+    public (string Name, string[] Patterns) FileType =>
         ("MBOX files", ["*.mbox", "*.mbx", "*.mbs", "*"]);
 
     /// <summary>

@@ -1,6 +1,7 @@
 using BriroNor.Core.Preview;
+using BriroNor.Core.Writer;
 
-namespace BriroNor.Core.Writer;
+namespace BriroNor.Mail;
 
 /// <summary>A mail source that can be written into a PST: its folder tree, and each item as
 /// message content.</summary>

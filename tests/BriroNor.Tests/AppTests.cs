@@ -1,0 +1,93 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Media;
+using Avalonia.VisualTree;
+using BriroNor.Core.Licensing;
+using BriroNor.Core.Messaging;
+using BriroNor.MailApp;
+using BriroNor.MailApp.ViewModels;
+using BriroNor.MailApp.Views;
+using BriroNor.UI;
+
+namespace BriroNor.Tests;
+
+/// <summary>The programs' shared app, run headless.</summary>
+public class AppTests : IDisposable
+{
+    internal static IMailTool Tool(string program, string type) =>
+        (IMailTool)Activator.CreateInstance(Type.GetType($"{type}, {program}", throwOnError: true)!, nonPublic: true)!;
+
+    internal static readonly IMailTool[] Tools =
+    [
+        Tool("OlmToPst", "BriroNor.Tools.OlmToPst.OlmTool"),
+        Tool("EmlToPst", "BriroNor.Tools.EmlToPst.EmlTool"),
+        Tool("EmailToPdf", "BriroNor.Tools.EmailToPdf.EmailPdfTool"),
+        Tool("MboxToPst", "BriroNor.Tools.MboxToPst.MboxTool"),
+    ];
+
+    /// <summary>The EML tool's app, as Program.Main builds it, on the headless platform.</summary>
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure(() => new MailToolApp(Tools[1])).UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(AppTests));
+
+    readonly string _dir = Directory.CreateTempSubdirectory("app").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    internal static Branding Brand(IMailTool tool, string dir) => new()
+    {
+        Tool = tool.Info, SupportEmail = "support@example.com", Website = "https://www.example.com/",
+        DataDirectory = Path.Combine(dir, "data"), LocalDataDirectory = Path.Combine(dir, "local"),
+    };
+
+    [Fact]
+    public Task Each_programs_window_opens_with_the_resources_and_styles_it_names() => Session.Dispatch(() =>
+    {
+        var app = Application.Current!;
+        foreach (var tool in Tools)
+        {
+            var vm = new MailToolViewModel(tool, Brand(tool, _dir), new TrialCounter(tool.Info.Id, "test-pc", [new MemoryTrialSlot()]));
+            var window = new MailToolWindow { DataContext = vm };
+            window.Show();
+            Assert.True(vm.IsSelect);
+            var primary = window.GetVisualDescendants().OfType<Button>().First(b => b.Classes.Contains("primary"));
+            Assert.Equal(((ISolidColorBrush)app.Resources["AccentBrush"]!).Color, ((ISolidColorBrush)primary.Background!).Color);
+            Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == tool.SelectTitle);
+            window.Close();
+        }
+    }, CancellationToken.None);
+
+    [Fact]
+    public async Task The_wizard_goes_from_select_to_done_for_a_PST_tool()
+    {
+        var mail = Path.Combine(_dir, "Mail");
+        Directory.CreateDirectory(Path.Combine(mail, "Inbox"));
+        for (int i = 0; i < 3; i++)
+            File.WriteAllText(Path.Combine(mail, "Inbox", $"{i}.eml"), $"From: a@example.com\r\nSubject: Mail {i}\r\n\r\nBody {i}\r\n");
+        var tool = Tools[1];
+        var vm = new MailToolViewModel(tool, Brand(tool, _dir), new TrialCounter("eml", "test-pc", [new MemoryTrialSlot()]));
+
+        vm.AddSources([mail, Path.Combine(_dir, "missing")]);
+        Assert.Single(vm.Sources);
+        await vm.ScanCommand.ExecuteAsync(null);
+        Assert.True(vm.IsPreview, vm.SelectError);
+        Assert.Equal("1 folder · 3 items", vm.Preview.Summary);
+
+        vm.OutputFolder = _dir;
+        vm.GoToSaveCommand.Execute(null);
+        Assert.Equal("Mail.pst", vm.OutputName);
+        await vm.StartCommand.ExecuteAsync(null);
+        Assert.True(vm.IsDone, vm.SaveError);
+        Assert.Equal(3, vm.Result!.Items);
+        Assert.Contains("2 of 3 free saves left", vm.Licensing.LicenseText);
+        using (var pst = PstFile.Open(Path.Combine(_dir, "Mail.pst")))
+            Assert.Equal(3, pst.EnumerateFolders().Sum(f => f.ContentCount));
+        Assert.Contains("Output: " + Path.Combine(_dir, "Mail.pst"), vm.BuildReport());
+
+        vm.StartOverCommand.Execute(null);
+        Assert.True(vm.IsSelect);
+        Assert.Empty(vm.Sources);
+    }
+}
