@@ -90,4 +90,20 @@ public class AppTests : IDisposable
         Assert.True(vm.IsSelect);
         Assert.Empty(vm.Sources);
     }
+
+    [Fact]
+    public async Task The_select_step_refuses_what_the_tool_cannot_read()
+    {
+        var empty = Directory.CreateDirectory(Path.Combine(_dir, "Empty")).FullName;
+        var olm = new MailToolViewModel(Tools[0], Brand(Tools[0], _dir), new TrialCounter("olm", "test-pc", [new MemoryTrialSlot()]));
+        olm.AddSources([empty]);
+        Assert.Equal("Please choose files, not a folder.", olm.SelectError);
+        Assert.Empty(olm.Sources);
+
+        var eml = new MailToolViewModel(Tools[1], Brand(Tools[1], _dir), new TrialCounter("eml", "test-pc", [new MemoryTrialSlot()]));
+        eml.AddSources([empty]);
+        await eml.ScanCommand.ExecuteAsync(null);
+        Assert.True(eml.IsSelect);
+        Assert.StartsWith("No mail was found in what you selected.", eml.SelectError);
+    }
 }

@@ -43,7 +43,7 @@ public sealed class FileNames
     public static string Extension(string fileName, string mimeType)
     {
         var ext = Path.GetExtension(fileName);
-        if (ext.Length > 1) return Clean(ext, 20);
+        if (ext.Length > 1) return "." + Clean(ext[1..], 20);
         return mimeType.ToLowerInvariant() switch
         {
             "image/png" => ".png", "image/jpeg" => ".jpg", "image/gif" => ".gif", "application/pdf" => ".pdf",
