@@ -55,6 +55,6 @@ internal sealed class OlmTool : IMailTool
     /// Several archive paths can be opened together as one mail source; progress and cancellation
     /// pass straight through.
     /// </summary>
-    public IMailSource Open(IReadOnlyList<string> paths, IProgress<ConversionProgress> progress,
+    public IMailSource Open(IReadOnlyList<string> paths, IProgress<ConversionProgress>? progress,
         CancellationToken ct) => OlmSource.Open(paths, progress, ct);
 }
