@@ -17,7 +17,6 @@ public static class ToolStartup
         {
             // The main window is shown before the splash closes, so the app never has no window.
             desktop.MainWindow = mainWindow;
-            mainWindow.Title ??= brand.AppTitle;
             mainWindow.Icon ??= splash.Icon;
             mainWindow.Show();
             splash.Close();

@@ -38,8 +38,7 @@ public sealed class EmlSource : MimeMailSource
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
     }
 
-    static bool IsEmlx(string path) =>
-        path.EndsWith(".emlx", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".partial.emlx", StringComparison.OrdinalIgnoreCase);
+    static bool IsEmlx(string path) => path.EndsWith(".emlx", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Reads .eml/.emlx files and folders of them.</summary>
     public static EmlSource Open(IReadOnlyList<string> paths, IProgress<ConversionProgress>? progress = null,
