@@ -209,6 +209,9 @@ public sealed class PstWriter : IDisposable
     /// other nodes a new PST holds, then completes the file.</summary>
     public void Finish()
     {
+        // Every folder's counts are set before any is written, since a parent's hierarchy row
+        // copies them from its child.
+        foreach (var folder in _folders.Values) SetCounts(folder);
         foreach (var folder in _folders.Values) WriteFolder(folder);
 
         _store.Set(PropValue.FromInt32(PropIds.ValidFolderMask, _validFolders));
@@ -243,12 +246,16 @@ public sealed class PstWriter : IDisposable
         _ndb.Finish(highWater);
     }
 
-    void WriteFolder(Folder folder)
+    static void SetCounts(Folder folder)
     {
         int unread = folder.Messages.Count(m => ((m.Row.GetInt32(PropIds.MessageFlags) ?? 0) & MsgFlagRead) == 0);
         folder.Props.Set(PropValue.FromInt32(PropIds.ContentCount, folder.Messages.Count));
         folder.Props.Set(PropValue.FromInt32(PropIds.ContentUnreadCount, unread));
         folder.Props.Set(PropValue.FromBool(PropIds.Subfolders, folder.Children.Count > 0));
+    }
+
+    void WriteFolder(Folder folder)
+    {
         _ndb.AddNode(folder.Nid, PcBuilder.Build(folder.Props.Values, new SubnodeIds()), folder.Parent);
 
         var hierarchy = new TcBuilder(HierarchyColumns);
@@ -257,8 +264,6 @@ public sealed class PstWriter : IDisposable
             var row = new PropertyBag();
             foreach (var tag in HierarchyColumns)
                 if (child.Props.TryGet(tag.Id, out var v) && v.Type == tag.Type) row.Set(v);
-            row.Set(PropValue.FromInt32(PropIds.ContentCount, child.Messages.Count));
-            row.Set(PropValue.FromBool(PropIds.Subfolders, child.Children.Count > 0));
             hierarchy.AddRow(child.Nid, row);
         }
         _ndb.AddNode(Nid.WithType(folder.Nid, NidType.HierarchyTable), hierarchy.Build(new SubnodeIds()));
