@@ -78,8 +78,8 @@ public sealed class Branding
             ActivationUrl = Optional("activationUrl"),
             PublicKey = Optional("publicKey"),
             ActivationPublicKey = Optional("activationPublicKey"),
-            DataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), company, info.Id),
-            LocalDataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), company, info.Id),
+            DataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), company, info.Id),
+            LocalDataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), company, info.Id),
         };
     }
 }

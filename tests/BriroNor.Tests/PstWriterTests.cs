@@ -119,6 +119,10 @@ public class PstWriterTests
             var inner = attachments.Single(a => a.Method == AttachMethod.EmbeddedMessage).EmbeddedMessage!;
             Assert.Equal("Forwarded note", inner.Subject);
             Assert.Equal("inner body", BodyExtractor.GetText(inner));
+
+            using var preview = BriroNor.Core.Preview.PreviewSession.OpenForConversion(path);
+            var detail = preview.GetDetail(message.Nid);
+            Assert.Equal(("Bob", "Cid"), (detail.To, detail.Cc));
         }
         finally { File.Delete(path); }
     }
@@ -131,7 +135,7 @@ public class PstWriterTests
         try
         {
             using (var readpst = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                "readpst", ["-D", "-r", "-S", "-o", output, path]) { RedirectStandardOutput = true, RedirectStandardError = true })!)
+                "readpst", ["-j", "0", "-D", "-r", "-S", "-o", output, path]) { RedirectStandardOutput = true, RedirectStandardError = true })!)
             {
                 readpst.StandardOutput.ReadToEnd();
                 readpst.WaitForExit();

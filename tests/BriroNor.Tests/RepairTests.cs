@@ -53,20 +53,31 @@ public class RepairTests : IDisposable
         Assert.True(PstRepairer.Analyze(_output).IsHealthy);
     }
 
-    [Fact]
-    public void A_damaged_btree_page_is_found_and_the_deep_scan_recovers_every_item()
+    [Theory]
+    [InlineData("page CRC mismatch")]
+    [InlineData("block offset")]
+    [InlineData("root offset")]
+    public void A_damaged_btree_is_found_and_the_deep_scan_recovers_every_item(string damage)
     {
         using (var ndb = new NdbReader(_source))
         {
             var root = ndb.ReadBTPage(ndb.Header.BbtRoot, PageType.BBT);
             Assert.True(root.Level > 0);
             var leaf = ndb.ChildRef(root.Entry(1));
-            Patch((long)leaf.Ib + 30, b => (byte)~b);
+            var (pageRef, page) = (leaf, ndb.ReadBTPage(leaf, PageType.BBT));
+            while (page.Level > 0) page = ndb.ReadBTPage(pageRef = ndb.ChildRef(page.Entry(0)), PageType.BBT);
+            var data = ndb.EnumerateNodes().Select(n => n.BidData).ToHashSet();
+            int entry = Enumerable.Range(0, page.Count).First(i => data.Contains(ndb.ParseBbtEntry(page.Entry(i)).Bid));
+            // The top bit set on the offset of a node's data block in a leaf, or of the NBT root
+            // in the header, gives an offset of 2^63 or more.
+            if (damage == "page CRC mismatch") Patch((long)leaf.Ib + 30, b => (byte)~b);
+            else if (damage == "block offset") Patch((long)pageRef.Ib + entry * page.EntrySize + 15, b => (byte)(b | 0x80));
+            else Patch(231, b => (byte)(b | 0x80));
         }
 
         var health = PstRepairer.Analyze(_source);
         Assert.False(health.IsHealthy);
-        Assert.Contains(health.Problems, p => p.Contains("page CRC mismatch"));
+        Assert.Contains(health.Problems, p => p.Contains(damage == "root offset" ? "beyond end of file" : "page CRC mismatch"));
 
         using (var preview = PreviewSession.OpenForRepair(_source))
         {
@@ -90,10 +101,16 @@ public class RepairTests : IDisposable
         using (var pst = PstFile.Open(_source))
         {
             var inbox = pst.GetFolder(StoreLayout.FindIpmSubtree(pst)).SubFolders().Single(f => f.Name == "Inbox");
-            var victim = inbox.Messages().Single(m => m.Subject == "Message 5");
+            var messages = inbox.Messages();
+            var victim = messages.Single(m => m.Subject == "Message 5");
+            var garbled = messages.Single(m => m.Subject == "Message 6");
             Assert.True(pst.Ndb.TryFindBlock(victim.Node.BidData, out var block));
             // Byte 2 of a heap is its signature 0xEC.
             Patch((long)block.Ib + 2, b => (byte)~b);
+            // Message 6 keeps its structure; only a letter of its subject is garbled.
+            Assert.True(pst.Ndb.TryFindBlock(garbled.Node.BidData, out block));
+            int at = pst.Ndb.ReadBlock(block).AsSpan().IndexOf(System.Text.Encoding.Unicode.GetBytes("Message 6"));
+            Patch((long)block.Ib + at, b => (byte)~b);
         }
 
         var health = PstRepairer.Analyze(_source);
@@ -103,6 +120,8 @@ public class RepairTests : IDisposable
         var result = PstRepairer.Repair(source, _output);
         Assert.Equal(1, result.Conversion.FailedItems);
         Assert.Equal(301, result.Conversion.Items);
+        Assert.Equal(1, result.Conversion.PartialItems);
+        Assert.Contains(result.Conversion.Warnings, w => w.Contains("'Inbox'") && w.Contains("CRC mismatch"));
         var inboxCopy = Tree(_output).Single(f => f.Path == "/Inbox");
         Assert.Equal(299, inboxCopy.Subjects.Split('|').Length);
         Assert.DoesNotContain("Message 5", inboxCopy.Subjects.Split('|'));

@@ -153,11 +153,14 @@ public static class PstConverter
             bool copied = false;
             try
             {
+                int issues = source.Ndb.Issues.Count;
                 var (content, partial) = ReadMessage(source.GetMessage(nid));
+                var problems = source.Ndb.Issues.Skip(issues).ToList();
                 writer.AddMessage(target, content, associated);
                 result.Items++;
                 result.Attachments += content.Attachments.Count;
-                if (partial) result.PartialItems++;
+                if (partial || problems.Count > 0) result.PartialItems++;
+                if (problems.Count > 0) Warn($"An item in '{path}' was copied with damage: {problems[0].Message}");
                 copied = true;
             }
             catch (OperationCanceledException) { throw; }

@@ -103,7 +103,7 @@ public sealed class NdbReader : IDisposable
         lock (_cacheLock) if (_pageCache.TryGetValue(ib, out var cached)) return cached;
         // Checked before reading so that a bad offset gives a format error rather than a partial
         // page.
-        if ((long)ib + Info.PageSize > Length)
+        if (ib > (ulong)Length || (ulong)Length - ib < (ulong)Info.PageSize)
             throw new PstFormatException($"Page offset 0x{ib:X} is beyond end of file.");
         var data = new byte[Info.PageSize];
         ReadExact((long)ib, data);
@@ -402,7 +402,7 @@ public sealed class NdbReader : IDisposable
         // The on-disk size covers the data, the alignment padding and the trailer, so the trailer
         // sits at the end of the buffer, not right after Cb bytes.
         int diskSize = Info.BlockDiskSize(entry.Cb);
-        if ((long)entry.Ib + diskSize > Length)
+        if (entry.Ib > (ulong)Length || (ulong)Length - entry.Ib < (ulong)diskSize)
             throw new PstFormatException($"Block 0x{entry.Bid:X} extends beyond end of file.");
         var buf = new byte[diskSize];
         ReadExact((long)entry.Ib, buf);

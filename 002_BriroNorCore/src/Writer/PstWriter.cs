@@ -145,6 +145,11 @@ public sealed class PstWriter : IDisposable
         flags = content.Attachments.Count > 0 ? flags | MsgFlagHasAttach : flags & ~MsgFlagHasAttach;
         props.Set(PropValue.FromInt32(PropIds.MessageFlags, flags));
         props.Set(PropValue.FromBool(PropIds.HasAttachments, content.Attachments.Count > 0));
+        // The store computes the display lists from the recipient table (MS-OXCMSG 2.2.1.7-9).
+        foreach (var (type, id) in new[] { (1, PropIds.DisplayTo), (2, PropIds.DisplayCc), (3, PropIds.DisplayBcc) })
+            if (!props.Contains(id))
+                props.Set(PropValue.FromString(id, string.Join("; ", content.Recipients
+                    .Where(r => r.GetInt32(PropIds.RecipientType) == type).Select(r => r.GetString(PropIds.DisplayName)))));
 
         var attachments = new List<(uint Nid, NodeData Node, PropertyBag Props)>();
         foreach (var attachment in content.Attachments)

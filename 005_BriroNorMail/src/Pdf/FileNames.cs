@@ -23,7 +23,7 @@ public sealed class FileNames
     {
         var subject = string.IsNullOrWhiteSpace(doc.Subject) ? "No subject" : doc.Subject;
         return doc.Date is { } date
-            ? Clean(date.ToString("yyyy-MM-dd HHmm", CultureInfo.InvariantCulture) + " " + subject, 100)
+            ? Clean(date.ToLocalTime().ToString("yyyy-MM-dd HHmm", CultureInfo.InvariantCulture) + " " + subject, 100)
             : Clean(subject, 100);
     }
 
