@@ -64,15 +64,18 @@ public class RepairTests : IDisposable
             var root = ndb.ReadBTPage(ndb.Header.BbtRoot, PageType.BBT);
             Assert.True(root.Level > 0);
             var leaf = ndb.ChildRef(root.Entry(1));
-            var (pageRef, page) = (leaf, ndb.ReadBTPage(leaf, PageType.BBT));
-            while (page.Level > 0) page = ndb.ReadBTPage(pageRef = ndb.ChildRef(page.Entry(0)), PageType.BBT);
-            var data = ndb.EnumerateNodes().Select(n => n.BidData).ToHashSet();
-            int entry = Enumerable.Range(0, page.Count).First(i => data.Contains(ndb.ParseBbtEntry(page.Entry(i)).Bid));
-            // The top bit set on the offset of a node's data block in a leaf, or of the NBT root
-            // in the header, gives an offset of 2^63 or more.
+            // The top bit set on the offset of the NBT root in the header, or of a node's data
+            // block in a leaf, gives an offset of 2^63 or more.
             if (damage == "page CRC mismatch") Patch((long)leaf.Ib + 30, b => (byte)~b);
-            else if (damage == "block offset") Patch((long)pageRef.Ib + entry * page.EntrySize + 15, b => (byte)(b | 0x80));
-            else Patch(231, b => (byte)(b | 0x80));
+            else if (damage == "root offset") Patch(231, b => (byte)(b | 0x80));
+            else
+            {
+                var page = ndb.ReadBTPage(leaf, PageType.BBT);
+                while (page.Level > 0) page = ndb.ReadBTPage(leaf = ndb.ChildRef(page.Entry(0)), PageType.BBT);
+                var data = ndb.EnumerateNodes().Select(n => n.BidData).ToHashSet();
+                int entry = Enumerable.Range(0, page.Count).First(i => data.Contains(ndb.ParseBbtEntry(page.Entry(i)).Bid));
+                Patch((long)leaf.Ib + entry * page.EntrySize + 15, b => (byte)(b | 0x80));
+            }
         }
 
         var health = PstRepairer.Analyze(_source);

@@ -153,14 +153,14 @@ public static class PstConverter
             bool copied = false;
             try
             {
-                int issues = source.Ndb.Issues.Count;
+                int issues = source.Ndb.IssueCount;
                 var (content, partial) = ReadMessage(source.GetMessage(nid));
-                var problems = source.Ndb.Issues.Skip(issues).ToList();
+                bool damaged = source.Ndb.IssueCount > issues;
                 writer.AddMessage(target, content, associated);
                 result.Items++;
                 result.Attachments += content.Attachments.Count;
-                if (partial || problems.Count > 0) result.PartialItems++;
-                if (problems.Count > 0) Warn($"An item in '{path}' was copied with damage: {problems[0].Message}");
+                if (partial || damaged) result.PartialItems++;
+                if (damaged) Warn($"An item in '{path}' was copied with damage: {source.Ndb.Issues[issues].Message}");
                 copied = true;
             }
             catch (OperationCanceledException) { throw; }

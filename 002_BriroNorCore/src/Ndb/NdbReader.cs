@@ -22,6 +22,8 @@ public sealed class NdbReader : IDisposable
     /// Returns a snapshot, so callers can enumerate it while other threads keep adding issues.
     /// </summary>
     public IReadOnlyList<NdbIssue> Issues { get { lock (_issues) return _issues.ToArray(); } }
+    /// <summary>The number of issues so far, without the snapshot's copy.</summary>
+    public int IssueCount { get { lock (_issues) return _issues.Count; } }
 
     Dictionary<ulong, BbtEntry>? _blockIndex;
     Dictionary<uint, NbtEntry>? _nodeIndex;
