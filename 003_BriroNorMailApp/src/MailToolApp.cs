@@ -63,6 +63,12 @@ public class MailToolApp : Avalonia.Application
 
     public override void OnFrameworkInitializationCompleted()
     {
+        // The designer's constructor gives no tool, so it gets the bare app.
+        if (_tool is null)
+        {
+            base.OnFrameworkInitializationCompleted();
+            return;
+        }
         // Branding comes from the tool's own info and is applied before any window exists, so the
         // splash and main window both open with the brand theme.
         var branding = Branding.Load(_tool.Info);

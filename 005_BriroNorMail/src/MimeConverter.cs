@@ -476,10 +476,9 @@ public static class MimeConverter
                 case TnefPart tnef:
                     // Only the first winmail part that converts supplies the TNEF body and
                     // attachments. One that fails to convert leaves Tnef null and is kept as an
-                    // attachment below.
-                    Tnef ??= TnefContent.From(tnef);
-                    if (Tnef is not null) break;
-                    Attachments.Add(tnef); // unreadable blob: keep it visible as an attachment
+                    // attachment below, as is any later winmail part.
+                    if (Tnef is null && (Tnef = TnefContent.From(tnef)) is not null) break;
+                    Attachments.Add(tnef); // unreadable or later blob: keep it visible as an attachment
                     break;
                 // The first inline HTML part wins; later ones become attachments.
                 case TextPart tp when !tp.IsAttachment && tp.IsHtml && Html is null:

@@ -5,10 +5,12 @@ using Avalonia.Media;
 using Avalonia.VisualTree;
 using BriroNor.Core.Licensing;
 using BriroNor.Core.Messaging;
+using BriroNor.Core.Preview;
 using BriroNor.MailApp;
 using BriroNor.MailApp.ViewModels;
 using BriroNor.MailApp.Views;
 using BriroNor.UI;
+using BriroNor.UI.ViewModels;
 
 namespace BriroNor.Tests;
 
@@ -106,4 +108,36 @@ public class AppTests : IDisposable
         Assert.True(eml.IsSelect);
         Assert.StartsWith("No mail was found in what you selected.", eml.SelectError);
     }
+
+    /// <summary>A store whose listings wait until the test lets them go.</summary>
+    sealed class HeldSource(IPreviewSource inner) : IPreviewSource
+    {
+        public readonly ManualResetEventSlim Go = new();
+        public PreviewFolder RootFolder => inner.RootFolder;
+        public List<PreviewItem> GetItems(uint folderId, int max = 5000, CancellationToken ct = default) { Go.Wait(); return inner.GetItems(folderId, max, ct); }
+        public PreviewDetail GetDetail(uint itemId) => inner.GetDetail(itemId);
+    }
+
+    [Fact]
+    public Task A_folder_chosen_again_while_it_is_still_listed_shows_its_items_once() => Session.Dispatch(async () =>
+    {
+        var path = PstWriterTests.WriteSample(3);
+        try
+        {
+            using var session = PreviewSession.OpenForConversion(path);
+            var source = new HeldSource(session);
+            var preview = new PreviewViewModel();
+            preview.Show(source);
+            var inbox = preview.SelectedFolder!;
+            preview.SelectedFolder = inbox.Children.Single(f => f.Name == "Work");
+            preview.SelectedFolder = inbox;
+            source.Go.Set();
+            while (preview.ItemsHeader.EndsWith("loading…")) await Task.Delay(20);
+            await Task.Delay(300);
+            Assert.Equal("Inbox · 3 items", preview.ItemsHeader);
+            Assert.Equal(3, preview.Items.Count);
+            return true;
+        }
+        finally { File.Delete(path); }
+    }, CancellationToken.None);
 }

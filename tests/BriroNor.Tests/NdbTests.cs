@@ -60,6 +60,8 @@ public class NdbTests
             }
             File.WriteAllBytes(path, new byte[1024]);
             Assert.Throws<PstFormatException>(() => new NdbReader(path));
+            // The refused file is let go at once: nothing else holds it.
+            using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
         }
         finally { File.Delete(path); }
     }

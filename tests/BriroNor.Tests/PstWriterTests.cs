@@ -119,6 +119,8 @@ public class PstWriterTests
             var inner = attachments.Single(a => a.Method == AttachMethod.EmbeddedMessage).EmbeddedMessage!;
             Assert.Equal("Forwarded note", inner.Subject);
             Assert.Equal("inner body", BodyExtractor.GetText(inner));
+            // HTML kept in an RTF body: the fallback after each \u escape is dropped.
+            Assert.Equal("<p>café naïve</p>", RtfHtml.Deencapsulate(@"{\rtf1\ansi\ansicpg1252\fromhtml1 {\*\htmltag64 <p>}caf\u233\'e9 na\u239?ve{\*\htmltag72 </p>}}"));
 
             using var preview = BriroNor.Core.Preview.PreviewSession.OpenForConversion(path);
             var detail = preview.GetDetail(message.Nid);

@@ -85,6 +85,8 @@ public class RepairTests : IDisposable
         using (var preview = PreviewSession.OpenForRepair(_source))
         {
             Assert.True(preview.RepairSource!.UsedDeepScan);
+            var ndb = preview.RepairSource.File.Ndb;
+            Assert.All(ndb.EnumerateBlocks(), b => Assert.True(ndb.TryFindBlock(b.Bid, out var found) && found == b));
             var inbox = preview.RootFolder.Children.Single(f => f.Name == "Inbox");
             Assert.Equal(300, inbox.ItemCount);
             var items = preview.GetItems(inbox.Nid);
@@ -101,6 +103,7 @@ public class RepairTests : IDisposable
     [Fact]
     public void A_damaged_data_block_costs_only_its_item()
     {
+        uint workNid;
         using (var pst = PstFile.Open(_source))
         {
             var inbox = pst.GetFolder(StoreLayout.FindIpmSubtree(pst)).SubFolders().Single(f => f.Name == "Inbox");
@@ -110,12 +113,29 @@ public class RepairTests : IDisposable
             Assert.True(pst.Ndb.TryFindBlock(victim.Node.BidData, out var block));
             // Byte 2 of a heap is its signature 0xEC.
             Patch((long)block.Ib + 2, b => (byte)~b);
+            // Work's contents table gets a row index whose key size and entry size are 0. The
+            // file's permute encoding maps each byte alone, so a 0 is written as the stored form of
+            // any 0.
+            var work = inbox.SubFolders().Single();
+            Assert.True(pst.Ndb.TryFindNode(work.ContentsTableNid, out var table));
+            Assert.True(pst.Ndb.TryFindBlock(table.BidData, out block));
+            var plain = pst.Ndb.ReadBlock(block);
+            var stored = new byte[plain.Length];
+            pst.Ndb.ReadExact((long)block.Ib, stored);
+            int bth = plain.AsSpan().IndexOf(new byte[] { 0xB5, 4, 4, 0 });
+            byte zero = stored[Array.IndexOf(plain, (byte)0)];
+            Patch((long)block.Ib + bth + 1, _ => zero);
+            Patch((long)block.Ib + bth + 2, _ => zero);
+            workNid = work.Nid;
             // Message 6 keeps its structure; only a letter of its subject is garbled.
             Assert.True(pst.Ndb.TryFindBlock(garbled.Node.BidData, out block));
             int at = pst.Ndb.ReadBlock(block).AsSpan().IndexOf(System.Text.Encoding.Unicode.GetBytes("Message 6"));
             Patch((long)block.Ib + at, b => (byte)~b);
         }
 
+        // The folder with the damaged table lists nothing in a preview, and repair still copies its item.
+        using (var preview = PreviewSession.OpenForConversion(_source))
+            Assert.Empty(preview.GetItems(workNid));
         var health = PstRepairer.Analyze(_source);
         Assert.False(health.IsHealthy);
         using var source = PstRepairer.Prepare(_source, new RepairOptions { Mode = RepairMode.DeepScan });
@@ -128,6 +148,7 @@ public class RepairTests : IDisposable
         var inboxCopy = Tree(_output).Single(f => f.Path == "/Inbox");
         Assert.Equal(299, inboxCopy.Subjects.Split('|').Length);
         Assert.DoesNotContain("Message 5", inboxCopy.Subjects.Split('|'));
+        Assert.Equal("Quarterly report", Tree(_output).Single(f => f.Path == "/Inbox/Work").Subjects);
     }
 
     [Fact]

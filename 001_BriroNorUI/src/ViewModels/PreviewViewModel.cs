@@ -19,6 +19,8 @@ public sealed partial class PreviewViewModel : ObservableObject
     public ObservableCollection<ItemVm> Items { get; } = [];
 
     private IPreviewSource? _source;
+    // Bumped by every folder selection, a repeated one too, so only the newest listing is shown.
+    private int _listing;
 
     [ObservableProperty] private string _summary = "";
     [ObservableProperty] private FolderVm? _selectedFolder;
@@ -77,6 +79,7 @@ public sealed partial class PreviewViewModel : ObservableObject
 
     partial void OnSelectedFolderChanged(FolderVm? value)
     {
+        _listing++;
         Items.Clear();
         HasDetail = false;
         if (value is null || _source is null)
@@ -87,10 +90,10 @@ public sealed partial class PreviewViewModel : ObservableObject
         ItemsHeader = value.Name + " · loading…";
         // Fire-and-forget; the call is not awaited, so LoadItemsAsync reports failures through
         // ItemsHeader.
-        _ = LoadItemsAsync(_source, value.Nid, value.Name);
+        _ = LoadItemsAsync(_source, value.Nid, value.Name, _listing);
     }
 
-    private async Task LoadItemsAsync(IPreviewSource source, uint folderId, string name)
+    private async Task LoadItemsAsync(IPreviewSource source, uint folderId, string name, int listing)
     {
         try
         {
@@ -99,7 +102,7 @@ public sealed partial class PreviewViewModel : ObservableObject
             var items = await Task.Run(() => source.GetItems(folderId, MaxListedItems));
             // Re-checked after the await because a newer folder selection or another Show/Clear
             // may have happened while GetItems ran; stale results must not be added to Items.
-            if (SelectedFolder?.Nid != folderId || _source != source)
+            if (listing != _listing || _source != source)
             {
                 return; // the user moved on while we were reading
             }
@@ -114,7 +117,8 @@ public sealed partial class PreviewViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            ItemsHeader = $"{name} · could not be listed ({ex.Message})";
+            if (listing == _listing && _source == source)
+                ItemsHeader = $"{name} · could not be listed ({ex.Message})";
         }
     }
 
@@ -156,13 +160,18 @@ public sealed partial class PreviewViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            // A stale failure is dropped like a stale result.
+            if (SelectedItem?.Nid != itemId || _source != source)
+            {
+                return;
+            }
             DetailSubject = "This item could not be previewed";
             DetailBody = ex.Message;
             // Clears the fields left from the previously shown item.
             DetailFrom = DetailTo = DetailCc = DetailDate = DetailAttachments = "";
         }
         // Set on both success and failure, so the pane shows either the message or the error text;
-        // a stale result returns before reaching this.
+        // a stale result or failure returns before reaching this.
         HasDetail = true;
     }
 }

@@ -18,8 +18,8 @@ public sealed class BTreeOnHeap
         _heap = heap;
         var h = heap.Get(hidHeader);
         // The header must hold at least 8 bytes: signature, key size, entry size, level count and
-        // a 4-byte root HID.
-        if (h.Length < 8 || h[0] != HeapOnNode.ClientBTH)
+        // a 4-byte root HID. A key size of 0 is refused, as records of no length never end a leaf.
+        if (h.Length < 8 || h[0] != HeapOnNode.ClientBTH || h[1] == 0)
             throw new PstFormatException($"Invalid BTH header in node 0x{heap.Node.Nid:X}.");
         KeySize = h[1];
         EntrySize = h[2];

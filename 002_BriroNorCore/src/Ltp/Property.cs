@@ -137,7 +137,7 @@ public sealed class PropValue {
         } else if (Data.Length >= 4) {
             int count = BinaryPrimitives.ReadInt32LittleEndian(Data);
             // A negative count or an offset table longer than the data yields no items at all.
-            if (count < 0 || 4 + count * 4 > Data.Length) return items;
+            if (count < 0 || count > (Data.Length - 4) / 4) return items;
             for (int i = 0; i < count; i++) {
                 int off = BinaryPrimitives.ReadInt32LittleEndian(Data.AsSpan(4 + i * 4));
                 // Each item ends where the next begins; the last one runs to the end of the data.

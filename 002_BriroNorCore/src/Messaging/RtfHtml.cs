@@ -100,7 +100,9 @@ public static class RtfHtml
                 case "u":
                     int codeUnit = parameter >= 0 ? parameter : parameter + 65536;
                     Append(((char)codeUnit).ToString());
-                    if (i < rtf.Length && rtf[i] == '?') i++;
+                    // The fallback that follows, one character or one \'hh escape, is skipped.
+                    if (i + 1 < rtf.Length && rtf[i] == '\\' && rtf[i + 1] == '\'') i += 4;
+                    else if (i < rtf.Length && rtf[i] is not ('\\' or '{' or '}')) i++;
                     break;
                 case "fonttbl" or "colortbl" or "stylesheet" or "info" or "pict" or "object" or "listtable" or "listoverridetable" or "generator":
                     state.Skip = true;

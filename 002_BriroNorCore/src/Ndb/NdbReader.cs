@@ -46,21 +46,30 @@ public sealed class NdbReader : IDisposable
     {
         _handle = handle;
         _ownsHandle = ownsHandle;
-        Length = RandomAccess.GetLength(handle);
+        try
+        {
+            Length = RandomAccess.GetLength(handle);
 
-        // Files shorter than 4096 bytes are read whole; the header parser gets the shorter buffer.
-        var headerBuf = new byte[Math.Min(Length, 4096)];
-        ReadExact(0, headerBuf);
-        Header = PstHeader.Parse(headerBuf);
-        Info = Header.Info;
+            // Files shorter than 4096 bytes are read whole; the header parser gets the shorter buffer.
+            var headerBuf = new byte[Math.Min(Length, 4096)];
+            ReadExact(0, headerBuf);
+            Header = PstHeader.Parse(headerBuf);
+            Info = Header.Info;
 
-        // A header CRC mismatch is only recorded so that damaged files can still be opened.
-        if (!Header.FullCrcOk)
-            AddIssue(0, "Header CRC mismatch.");
-        // Protected files are refused even in tolerant mode, because their contents cannot be
-        // decoded here.
-        if (Header.Crypt == CryptMethod.WindowsInformationProtection)
-            throw new PstFormatException("This file is protected by Windows Information Protection and cannot be read.");
+            // A header CRC mismatch is only recorded so that damaged files can still be opened.
+            if (!Header.FullCrcOk)
+                AddIssue(0, "Header CRC mismatch.");
+            // Protected files are refused even in tolerant mode, because their contents cannot be
+            // decoded here.
+            if (Header.Crypt == CryptMethod.WindowsInformationProtection)
+                throw new PstFormatException("This file is protected by Windows Information Protection and cannot be read.");
+        }
+        catch
+        {
+            // A refused file is let go at once when this reader owns its handle.
+            if (ownsHandle) handle.Dispose();
+            throw;
+        }
     }
     readonly Microsoft.Win32.SafeHandles.SafeFileHandle _handle;
     readonly bool _ownsHandle;
@@ -339,6 +348,13 @@ public sealed class NdbReader : IDisposable
 
     public IEnumerable<BbtEntry> EnumerateBlocks()
     {
+        // A rebuilt block index replaces the on-disk BBT here too, as it does in TryFindBlock.
+        if (_blockIndex is not null)
+        {
+            foreach (var entry in _blockIndex.Values.OrderBy(e => e.Bid))
+                yield return entry;
+            yield break;
+        }
         foreach (var (pageData, off, sz) in EnumerateLeaves(Header.BbtRoot, PageType.BBT))
             yield return ParseBbtEntry(pageData.AsSpan(off, sz));
     }

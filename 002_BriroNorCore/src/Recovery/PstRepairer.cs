@@ -86,8 +86,9 @@ public static class PstRepairer
             catch (PstFormatException e) { report.Problems.Add($"Index: {e.Message}"); }
             report.Nodes = nodes.Count;
             // Index integrity requires both a clean reader issue list and no exception while
-            // enumerating.
-            report.IndexesOk = ndb.Issues.Count == 0 && report.Problems.Count == 0;
+            // enumerating; a header checksum problem, recorded in both, says nothing of the indexes.
+            int headerProblems = report.HeaderOk ? 0 : 1;
+            report.IndexesOk = ndb.Issues.Count == headerProblems && report.Problems.Count == headerProblems;
             int i = 0;
             foreach (var n in nodes)
             {

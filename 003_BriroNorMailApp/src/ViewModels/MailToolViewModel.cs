@@ -159,6 +159,7 @@ public sealed partial class MailToolViewModel : ToolShellViewModel
         CloseSource();
         Sources.Clear();
         Result = null;
+        SaveError = null;
         Step = MailStep.Select;
     }
 

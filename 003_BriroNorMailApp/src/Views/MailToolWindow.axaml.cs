@@ -102,8 +102,16 @@ public partial class MailToolWindow : Window
             DefaultExtension = "txt"
         });
 
-        if (file?.TryGetLocalPath() is { } path)
-            await File.WriteAllTextAsync(path, Vm.BuildReport());
+        try
+        {
+            Vm.SaveError = null;
+            if (file?.TryGetLocalPath() is { } path)
+                await File.WriteAllTextAsync(path, Vm.BuildReport());
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Vm.SaveError = "The report could not be saved: " + ex.Message;
+        }
     }
 
     private async void OnLicenseClick(object? sender, RoutedEventArgs e)

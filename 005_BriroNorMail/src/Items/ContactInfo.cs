@@ -82,7 +82,7 @@ public sealed class ContactInfo
             var parts = string.Join(" ", new[] { FirstName, MiddleName, LastName }.Where(s => !string.IsNullOrWhiteSpace(s)));
             // For example, First "Anna" and Last "Smith" give "Anna Smith". With no name parts,
             // the company is used, then the first mail address, then "(no name)".
-            return parts.Length > 0 ? parts : Company ?? Emails.FirstOrDefault()?.Address ?? "(no name)";
+            return parts.Length > 0 ? parts : !string.IsNullOrWhiteSpace(Company) ? Company : Emails.FirstOrDefault()?.Address ?? "(no name)";
         }
     }
 

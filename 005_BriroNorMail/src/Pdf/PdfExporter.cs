@@ -88,9 +88,9 @@ public static class PdfExporter
         return result;
     }
 
-    // parents first, then their sub-folders
+    // parents first, then their sub-folders; like the export, nothing under a non-mail folder
     private static IEnumerable<PreviewFolder> MailFolders(PreviewFolder root) =>
-        root.Children.SelectMany(c => new[] { c }.Concat(MailFolders(c))).Where(IsMailFolder);
+        root.Children.Where(IsMailFolder).SelectMany(c => new[] { c }.Concat(MailFolders(c)));
 
     /// <summary>Delete without failing: a file that is still held open is retried a few times.</summary>
     private static void TryDeleteFolder(string path)
@@ -199,8 +199,7 @@ public static class PdfExporter
         public async Task DrainAsync(bool throwIfCancelled = true)
         {
             Task[] running;
-            // The list is copied under the lock because background tasks may clear it while it is
-            // awaited.
+            // The list is copied under the lock, so it is never read while another thread changes it.
             lock (_lock) running = _running.ToArray();
             try { await Task.WhenAll(running).ConfigureAwait(false); }
             catch (Exception) when (!throwIfCancelled) { }     // cancellation, observed below
@@ -230,10 +229,10 @@ public static class PdfExporter
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                // A full disk ends the whole export: Fatal keeps the first such error, and
-                // clearing _running stops later drains from waiting on tasks already running.
+                // A full disk ends the whole export: Fatal keeps the first such error, and the
+                // drains still wait for the tasks already running.
                 if (ex is IOException io && IsDiskFull(io))
-                    lock (_lock) { _result.FailedItems++; Fatal ??= ex; _running.Clear(); }
+                    lock (_lock) { _result.FailedItems++; Fatal ??= ex; }
                 else Fail(folderName, baseName, ex);
             }
             finally

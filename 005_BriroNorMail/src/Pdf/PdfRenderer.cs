@@ -119,16 +119,18 @@ public sealed class PdfRenderer : IAsyncDisposable
         // The job may be null, in which case the browser is not tied to this process's lifetime.
         // It is then cleaned up only by Stop.
         var job = KillOnExitJob.TryAssign(browser);
+        DevToolsConnection? cdp = null;
         try
         {
             var endpoint = await ReadEndpointAsync(profileDir, browser, ct).ConfigureAwait(false);
-            var cdp = await DevToolsConnection.ConnectAsync(endpoint, ct).ConfigureAwait(false);
+            cdp = await DevToolsConnection.ConnectAsync(endpoint, ct).ConfigureAwait(false);
             var renderer = new PdfRenderer(browser, profileDir, cdp, job, tabs);
             for (int i = 0; i < tabs; i++) await renderer.OpenTabAsync(ct).ConfigureAwait(false);
             return renderer;
         }
         catch
         {
+            if (cdp is not null) await cdp.DisposeAsync().ConfigureAwait(false);
             Stop(browser);
             job?.Dispose();
             DeleteProfile(profileDir);
