@@ -145,10 +145,11 @@ public class RepairTests : IDisposable
         Assert.Equal(301, result.Conversion.Items);
         Assert.Equal(1, result.Conversion.PartialItems);
         Assert.Contains(result.Conversion.Warnings, w => w.Contains("'Inbox'") && w.Contains("CRC mismatch"));
-        var inboxCopy = Tree(_output).Single(f => f.Path == "/Inbox");
+        var tree = Tree(_output);
+        var inboxCopy = tree.Single(f => f.Path == "/Inbox");
         Assert.Equal(299, inboxCopy.Subjects.Split('|').Length);
         Assert.DoesNotContain("Message 5", inboxCopy.Subjects.Split('|'));
-        Assert.Equal("Quarterly report", Tree(_output).Single(f => f.Path == "/Inbox/Work").Subjects);
+        Assert.Equal("Quarterly report", tree.Single(f => f.Path == "/Inbox/Work").Subjects);
     }
 
     [Fact]
