@@ -8,5 +8,5 @@ internal static class Resources
     static readonly ResourceManager Manager = new("BriroNor.Mail.Resources", typeof(Resources).Assembly);
 
     /// <summary>The stage of the PDF export in which mail is written; progress counts items in it.</summary>
-    public static string Task39SavingDocuments => Manager.GetString(nameof(Task39SavingDocuments))!;
+    public static string SavingDocuments => Manager.GetString(nameof(SavingDocuments))!;
 }

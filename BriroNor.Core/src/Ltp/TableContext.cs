@@ -91,7 +91,7 @@ public sealed class TableContext {
     /// <summary>Materializes one row by resolving its columns.</summary>
     public TcRow ReadRow(int rowIndex) {
         var row = RowBytes(rowIndex);
-        var pc = new TcRow { RowId = BinaryPrimitives.ReadUInt32LittleEndian(row), RowIndex = rowIndex };
+        var result = new TcRow { RowId = BinaryPrimitives.ReadUInt32LittleEndian(row), RowIndex = rowIndex };
         var ceb = row.Slice(GroupEnds[2]);
         foreach (var col in Columns) {
             // The CEB starts at GroupEnds[2] and is read most significant bit first: bit 9 is byte
@@ -101,7 +101,7 @@ public sealed class TableContext {
             if (col.Offset + col.Size > row.Length) continue;
             var slot = row.Slice(col.Offset, col.Size);
             PropType t = col.Tag.Type;
-            byte[]? data;
+            byte[] data;
             try {
                 if (PropTypeInfo.IsTcInline(t)) {
                     // Fixed-size values of up to 8 bytes are stored inline in the row.
@@ -115,12 +115,12 @@ public sealed class TableContext {
                     uint hnid = BinaryPrimitives.ReadUInt32LittleEndian(slot);
                     data = _heap.ReadHnid(hnid);
                 }
-                pc.Set(new PropValue(col.Tag.Id, t, data!));
+                result.Set(new PropValue(col.Tag.Id, t, data));
             } catch (PstFormatException) {
                 // unresolvable property: skip it (safe degradation)
             }
         }
-        return pc;
+        return result;
     }
 
     /// <summary>All table rows, ordered per the TCROWID index if it exists.</summary>

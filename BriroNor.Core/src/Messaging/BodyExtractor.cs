@@ -75,8 +75,8 @@ public static partial class BodyExtractor
 
     private static string DecodeHtml(byte[] html, PstMessage message)
     {
-        // 0x3FDE holds the internet code page; when it is absent, UTF-8 (65001) is assumed.
-        int cp = message.Properties.GetInt32(0x3FDE) ?? 65001;
+        // PR_INTERNET_CPID holds the internet code page; when it is absent, UTF-8 (65001) is assumed.
+        int cp = message.Properties.GetInt32(PropIds.InternetCodepage) ?? 65001;
         try
         {
             // Registering the code pages provider more than once does no harm, and it makes legacy
@@ -139,7 +139,7 @@ public static partial class BodyExtractor
         prebuf.CopyTo(dict, 0);
         // Writes start right after the primed text, so the first back-references can copy from the
         // prebuffer.
-        int writeOffsetClassic = prebuf.Length;
+        int writeOffset = prebuf.Length;
 
         // The capacity hint is capped so a bogus rawSize cannot force a huge allocation up front.
         var output = new List<byte>(Math.Max(0, Math.Min(rawSize, 50_000_000)));
@@ -157,8 +157,8 @@ public static partial class BodyExtractor
                     // literal
                     byte b = data[idx++];
                     output.Add(b);
-                    dict[writeOffsetClassic] = b;
-                    writeOffsetClassic = (writeOffsetClassic + 1) & 4095;
+                    dict[writeOffset] = b;
+                    writeOffset = (writeOffset + 1) & 4095;
                 }
                 else
                 {
@@ -171,15 +171,15 @@ public static partial class BodyExtractor
                     int offset = token >> 4;
                     int length = (token & 0xF) + 2;
                     // A reference pointing at the current write position marks end of stream.
-                    if (offset == writeOffsetClassic) return output.ToArray(); // terminator
+                    if (offset == writeOffset) return output.ToArray(); // terminator
                     for (int i = 0; i < length; i++)
                     {
                         // Each byte is written back into the dictionary as it is copied, so
                         // overlapping references repeat bytes just produced.
                         byte b = dict[(offset + i) & 4095];
                         output.Add(b);
-                        dict[writeOffsetClassic] = b;
-                        writeOffsetClassic = (writeOffsetClassic + 1) & 4095;
+                        dict[writeOffset] = b;
+                        writeOffset = (writeOffset + 1) & 4095;
                     }
                 }
             }

@@ -12,14 +12,6 @@ namespace BriroNor.Core.Messaging;
 /// </summary>
 public readonly record struct NamedProperty(Guid PropertySet, uint? Lid, string? Name)
 {
-    /// <summary>
-    /// Positional parameters are re-declared as init properties with the same values, which only
-    /// restates what the record would generate.
-    /// </summary>
-    public Guid PropertySet { get; init; } = PropertySet;
-    public uint? Lid { get; init; } = Lid;
-    public string? Name { get; init; } = Name;
-
     public override string ToString()
         => Name is null ? $"{PropertySet}:0x{Lid:X}" : $"{PropertySet}:{Name}";
 }

@@ -5,7 +5,7 @@ using System.Text;
 namespace BriroNor.Core.Messaging;
 
 // Extracts the original HTML body from PR_RTF_COMPRESSED once it has been
-// inflated by RtfDecompressor. True outlook "Compressed RTF" bodies may only
+// inflated by BodyExtractor.DecompressRtf. True outlook "Compressed RTF" bodies may only
 // exist in that RTF wrapper, with PR_BODY_HTML absent.
 public static class RtfHtml
 {

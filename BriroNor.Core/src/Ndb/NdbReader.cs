@@ -338,8 +338,8 @@ public sealed class NdbReader : IDisposable
     {
         if (_nodeIndex is not null)
         {
-            foreach (var kvp in _nodeIndex.Values.OrderBy(e => e.Nid))
-                yield return kvp;
+            foreach (var entry in _nodeIndex.Values.OrderBy(e => e.Nid))
+                yield return entry;
             yield break;
         }
         foreach (var (pageData, off, sz) in EnumerateLeaves(Header.NbtRoot, PageType.NBT))

@@ -145,7 +145,7 @@ public static class PstRepairer
     {
         options ??= new RepairOptions();
         var sw = Stopwatch.StartNew();
-        var copts = new ConversionOptions
+        var conversionOptions = new ConversionOptions
         {
             DisplayName = options.DisplayName,
             MaxItemsPerFolder = options.MaxItemsPerFolder,
@@ -153,10 +153,10 @@ public static class PstRepairer
             UseNodeIndex = true,
             RecoveredDeletedItems = source.DeletedItems
         };
-        var conv = PstConverter.Convert(source.File, outputPath, copts, progress, ct);
+        var conversion = PstConverter.Convert(source.File, outputPath, conversionOptions, progress, ct);
         return new RepairResult
         {
-            Conversion = conv,
+            Conversion = conversion,
             Health = source.Health,
             UsedDeepScan = source.UsedDeepScan,
             BlocksRecovered = source.BlocksRecovered,
@@ -188,7 +188,7 @@ public static class PstRepairer
 
         var nodes = new Dictionary<uint, NbtEntry>();
         try { foreach (var n in ndb.EnumerateNodes()) nodes[n.Nid] = n; }
-        catch (PstFormatException) { /* dito */ }
+        catch (PstFormatException) { /* ditto */ }
         // The on-disk node index wins here; scanned nodes only fill Nids that it lacks.
         foreach (var (nid, (e, _)) in scan.Nodes)
             if (!nodes.ContainsKey(nid)) nodes[nid] = e;

@@ -106,7 +106,7 @@ public sealed class NamedPropertyMapBuilder
             BinaryPrimitives.WriteUInt32LittleEndian(e, hashValue);
             // With LID 0x8501, GUID index 3 and a numeric name, flags are 6, and 0x8507 % 251 =
             // 170.
-            uint bucket = (hashValue ^ flags) % (uint)BucketCount;
+            uint bucket = (hashValue ^ flags) % BucketCount;
             (buckets[bucket] ??= new List<byte>()).AddRange(e);
         }
 

@@ -321,7 +321,7 @@ public sealed class NdbWriter : IDisposable
         // NBT: leaves sorted by NID.
         var nbtLeaves = _nbt.OrderBy(e => e.Nid).Select(e => (key: (ulong)e.Nid, (Action<Span<byte>>)(s =>
         {
-            BinaryPrimitives.WriteUInt64LittleEndian(s, (ulong)e.Nid);
+            BinaryPrimitives.WriteUInt64LittleEndian(s, e.Nid);
             BinaryPrimitives.WriteUInt64LittleEndian(s[8..], e.BidData);
             BinaryPrimitives.WriteUInt64LittleEndian(s[16..], e.BidSub);
             BinaryPrimitives.WriteUInt32LittleEndian(s[24..], e.NidParent);
@@ -392,7 +392,7 @@ public sealed class NdbWriter : IDisposable
                 leaves[i + j].Write.Invoke(page.AsSpan(j * leafEntrySize, leafEntrySize));
             var r = WriteBTPage(page, type, count, leafMax, leafEntrySize, 0);
             // A node's key is the first key on its child page; an empty tree uses key 0.
-            currentLevel.Add(((ulong)(count > 0 ? leaves[i].Key : 0), r));
+            currentLevel.Add((count > 0 ? leaves[i].Key : 0, r));
             if (leaves.Count == 0) break;
             i += leafMax;
         }

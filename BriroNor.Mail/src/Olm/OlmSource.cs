@@ -260,14 +260,14 @@ public sealed class OlmSource : MimeMailSource
             return ItemForPst(itemId);
         var (archive, entry, index) = _locations[itemId];
         var email = ReadEmails(archive, entry)[index];
-        var mime = HasSource(email);
+        var hasSource = HasSource(email);
         var message = BuildMessage(archive, email, loadAttachments: true);
-        var state = IsTrue(Value(email, "OPFMessageGetIsRead"));
+        var isRead = IsTrue(Value(email, "OPFMessageGetIsRead"));
 
         // Both kinds of message go through the converter's handling of attachments.
-        var content = MimeConverter.ToPst(message, state);
+        var content = MimeConverter.ToPst(message, isRead);
         var properties = content.Properties;
-        if (!mime)
+        if (!hasSource)
         {
             // a rebuilt message takes its people from the record
             var sender = People(email, "OPFMessageCopyFromAddresses").FirstOrDefault();

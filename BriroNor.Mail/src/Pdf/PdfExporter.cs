@@ -241,7 +241,7 @@ public static class PdfExporter
                 // Progress is reported for failed items as well, so _done reaches the total even
                 // when some messages fail.
                 _progress?.Report(new ConversionProgress(
-                    Resources.Task39SavingDocuments, folderName,
+                    Resources.SavingDocuments, folderName,
                     Interlocked.Increment(ref _done), _total,
                     _result.FailedItems, Interlocked.Read(ref _bytes)));
             }

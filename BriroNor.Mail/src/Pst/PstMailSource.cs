@@ -48,16 +48,16 @@ public sealed class PstMailSource : IMailSource, IPreviewSource, IDisposable
 
     private static MailDocument ToDocument(PstMessage m, int depth)
     {
-        var row = m.Properties;
+        var props = m.Properties;
         // When an HTML body exists the plain text is left null, so the document carries one body
         // only.
         string? body = BodyExtractor.GetHtml(m);
         var doc = new MailDocument
         {
             Subject = m.Subject,
-            From = Person(row.GetString(PropIds.SentRepresentingName) ?? m.SenderName,
-                          row.GetString(PropIds.SentRepresentingSmtpAddress) ?? row.GetString(PropIds.SenderSmtpAddress) ?? row.GetString(PropIds.SentRepresentingEmailAddress) ?? m.SenderEmail),
-            Date = row.GetTime(PropIds.ClientSubmitTime) ?? m.DeliveryTime,
+            From = Person(props.GetString(PropIds.SentRepresentingName) ?? m.SenderName,
+                          props.GetString(PropIds.SentRepresentingSmtpAddress) ?? props.GetString(PropIds.SenderSmtpAddress) ?? props.GetString(PropIds.SentRepresentingEmailAddress) ?? m.SenderEmail),
+            Date = props.GetTime(PropIds.ClientSubmitTime) ?? m.DeliveryTime,
             Html = body,
             Text = body == null ? BodyExtractor.GetText(m) : null,
         };

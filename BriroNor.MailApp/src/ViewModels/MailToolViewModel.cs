@@ -55,7 +55,7 @@ public sealed partial class MailToolViewModel : ToolShellViewModel
             OnPropertyChanged(nameof(HasSources));
             ScanCommand.NotifyCanExecuteChanged();
         };
-        ((ObservableObject)Licensing).PropertyChanged += (_, e) =>
+        Licensing.PropertyChanged += (_, e) =>
         {
             // StartCommand's CanExecute reads DemoUsedUp, so a change in the demo allowance has to
             // re-enable or disable the button.

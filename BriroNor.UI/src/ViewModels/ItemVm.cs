@@ -21,7 +21,7 @@ public sealed class ItemVm
 
     public static ItemVm Create(PreviewItem i)
     {
-        var vm = new ItemVm
+        return new ItemVm
         {
             Nid = i.Nid,
             Subject = string.IsNullOrWhiteSpace(i.Subject) ? "(no subject)" : i.Subject,
@@ -32,7 +32,6 @@ public sealed class ItemVm
             IsUnread = !i.IsRead,
             Icon = IconFor(i.MessageClass)
         };
-        return vm;
     }
 
     /// <summary>
