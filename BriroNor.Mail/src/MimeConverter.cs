@@ -46,7 +46,7 @@ public static class MimeConverter
         var topic = ConversationTopic(subject, out var topicPrefix);
         p.Set(PropValue.FromString(PropIds.Subject, subject));
         p.Set(PropValue.FromString(PropIds.ConversationTopic, topic));
-        if (topicPrefix.Length > 0) p.Set(PropValue.FromString(0x003D, topicPrefix)); // PR_SUBJECT_PREFIX
+        if (topicPrefix.Length > 0) p.Set(PropValue.FromString(PropIds.SubjectPrefix, topicPrefix));
         p.Set(PropValue.FromString(PropIds.MessageClass, "IPM.Note"));
         // fallbackDate applies only when the Date header is absent or out of range.
         var sent = SentDate(m) ?? fallbackDate;
@@ -79,11 +79,11 @@ public static class MimeConverter
         {
             // The HTML is written as UTF-8 bytes. The meta charset is rewritten to match, and
             // PR_INTERNET_CPID below declares the same code page.
-            p.Set(PropValue.FromBinary(0x1013, Encoding.UTF8.GetBytes(DeclareUtf8(html)))); // PR_HTML
+            p.Set(PropValue.FromBinary(PropIds.Html, Encoding.UTF8.GetBytes(DeclareUtf8(html))));
             p.Set(PropValue.FromInt32(PropIds.InternetCodepage, Utf8CodePage));
-            p.Set(PropValue.FromInt32(0x1016, 3)); // PR_NATIVE_BODY_INFO: html
+            p.Set(PropValue.FromInt32(PropIds.NativeBody, 3)); // html
         }
-        else p.Set(PropValue.FromInt32(0x1016, 1)); // PR_NATIVE_BODY_INFO: plain text
+        else p.Set(PropValue.FromInt32(PropIds.NativeBody, 1)); // plain text
         // PR_BODY is always set. With only HTML, it is converted to text; with no body at all, it
         // is empty.
         p.Set(PropValue.FromString(PropIds.Body, text ?? (html is not null ? BodyExtractor.HtmlToText(html) : "")));
@@ -129,7 +129,7 @@ public static class MimeConverter
         }
     }
 
-    private static void SetPerson(BriroNor.Core.Ltp.PropertyBag p, MailPerson? person, ushort name, ushort email,
+    private static void SetPerson(PropertyBag p, MailPerson? person, ushort name, ushort email,
         ushort type, ushort entryId, ushort searchKey)
     {
         // All five tags are cleared first. A call with an empty or null person therefore removes
@@ -149,15 +149,15 @@ public static class MimeConverter
         foreach (var pr in people)
         {
             if (pr.IsEmpty) continue;
-            var p = new BriroNor.Core.Ltp.PropertyBag();
+            var p = new PropertyBag();
             p.Set(PropValue.FromInt32(PropIds.RecipientType, type));
             p.Set(PropValue.FromString(PropIds.DisplayName, pr.DisplayName));
             // The same display name is written to both name properties.
-            p.Set(PropValue.FromString(0x39FF, pr.DisplayName)); // PR_7BIT_DISPLAY_NAME
+            p.Set(PropValue.FromString(PropIds.SevenBitDisplayName, pr.DisplayName));
             p.Set(PropValue.FromInt32(PropIds.ObjectType, 6));
-            p.Set(PropValue.FromInt32(0x3900, 0)); // PR_DISPLAY_TYPE
-            p.Set(PropValue.FromBool(0x0E0F, false)); // PR_RESPONSIBILITY
-            p.Set(PropValue.FromBool(0x3A40, false)); // PR_SEND_RICH_INFO
+            p.Set(PropValue.FromInt32(PropIds.DisplayType, 0));
+            p.Set(PropValue.FromBool(PropIds.Responsibility, false));
+            p.Set(PropValue.FromBool(PropIds.SendRichInfo, false));
             if (pr.AddressType.Length > 0)
             {
                 p.Set(PropValue.FromString(PropIds.AddressType, pr.AddressType));
@@ -208,7 +208,7 @@ public static class MimeConverter
                 p.Set(PropValue.FromBool(PropIds.AttachmentHidden, true));
                 // Together with the hidden flag, this marks the part as one the HTML body
                 // references by cid, rather than a visible attachment.
-                p.Set(PropValue.FromInt32(0x3714, 4)); // PR_ATTACH_FLAGS
+                p.Set(PropValue.FromInt32(PropIds.AttachFlags, 4));
             }
         }
         content.Attachments.Add(a);

@@ -76,7 +76,7 @@ public sealed class PropValue {
         return new(id, PropType.MultiInt32, b);
     }
     public static PropValue FromMultiString(ushort id, IReadOnlyList<string> values)
-        => new(id, PropType.String | (PropType)PropTypeInfo.MultiFlag, PackVariable(values.Select(Encoding.Unicode.GetBytes).ToList()));
+        => new(id, PropType.MultiString, PackVariable(values.Select(Encoding.Unicode.GetBytes).ToList()));
     public static PropValue FromMultiBinary(ushort id, IReadOnlyList<byte[]> values)
         => new(id, PropType.MultiBinary, PackVariable(values));
 

@@ -33,10 +33,10 @@ public sealed class PstFile : IDisposable
     /// <summary>
     /// When the store has no display name, the file name without extension is used.
     /// </summary>
-    public string DisplayName => Store.GetString(0x3001) ?? System.IO.Path.GetFileNameWithoutExtension(Path);
+    public string DisplayName => Store.GetString(PropIds.DisplayName) ?? System.IO.Path.GetFileNameWithoutExtension(Path);
 
-    /// <summary>True when the store's password property (0x67FF) is set to a non-zero value.</summary>
-    public bool HasPassword => (Store.GetInt32(0x67FF) ?? 0) != 0;
+    /// <summary>True when the store's password property is set to a non-zero value.</summary>
+    public bool HasPassword => (Store.GetInt32(PropIds.PstPassword) ?? 0) != 0;
 
     public NamedPropertyMap NamedProperties => _named ??= NamedPropertyMap.Load(Ndb);
 
@@ -111,10 +111,10 @@ public sealed class PstFolder
     internal PstFolder(PstFile file, uint nid) { File = file; Nid = nid; }
 
     public PropertyContext Properties => _props ??= PropertyContext.Open(File.Ndb, Nid);
-    public string Name => Properties.GetString(0x3001) ?? string.Empty;
-    public string? ContainerClass => Properties.GetString(0x3613);
-    public int ContentCount => Properties.GetInt32(0x3602) ?? 0;
-    public int UnreadCount => Properties.GetInt32(0x3603) ?? 0;
+    public string Name => Properties.GetString(PropIds.DisplayName) ?? string.Empty;
+    public string? ContainerClass => Properties.GetString(PropIds.ContainerClass);
+    public int ContentCount => Properties.GetInt32(PropIds.ContentCount) ?? 0;
+    public int UnreadCount => Properties.GetInt32(PropIds.ContentUnreadCount) ?? 0;
     public bool IsSearchFolder => Ndb.Nid.TypeOf(Nid) == NidType.SearchFolder;
 
     public uint HierarchyTableNid => Ndb.Nid.WithType(Nid, NidType.HierarchyTable);
@@ -187,23 +187,23 @@ public sealed class PstMessage
 
     public PropertyContext Properties => _props ??= new PropertyContext(Node);
 
-    public string Subject => CleanSubject(Properties.GetString(0x0037));
+    public string Subject => CleanSubject(Properties.GetString(PropIds.Subject));
 
     /// <summary>Outlook prefixes some subjects with a control char (0x01) and a length char; strip both.</summary>
     public static string CleanSubject(string? s)
         => s is { Length: >= 2 } && s[0] == '\x01' ? s[2..] : s ?? string.Empty;
 
-    public string MessageClass => Properties.GetString(0x001A) ?? "IPM.Note";
-    public string? SenderName => Properties.GetString(0x0C1A) ?? Properties.GetString(0x0042);
-    public string? SenderEmail => Properties.GetString(0x0C1F) ?? Properties.GetString(0x0065);
-    public DateTime? DeliveryTime => Properties.GetTime(0x0E06) ?? Properties.GetTime(0x0039);
+    public string MessageClass => Properties.GetString(PropIds.MessageClass) ?? "IPM.Note";
+    public string? SenderName => Properties.GetString(PropIds.SenderName) ?? Properties.GetString(PropIds.SentRepresentingName);
+    public string? SenderEmail => Properties.GetString(PropIds.SenderEmailAddress) ?? Properties.GetString(PropIds.SentRepresentingEmailAddress);
+    public DateTime? DeliveryTime => Properties.GetTime(PropIds.MessageDeliveryTime) ?? Properties.GetTime(PropIds.ClientSubmitTime);
 
     /// <summary>MSGFLAG_* bitmask.</summary>
-    public int Flags => Properties.GetInt32(0x0E07) ?? 0;
+    public int Flags => Properties.GetInt32(PropIds.MessageFlags) ?? 0;
 
-    public string? Body => Properties.GetString(0x1000);
-    public byte[]? Html => Properties.GetBinary(0x1013);
-    public byte[]? RtfCompressed => Properties.GetBinary(0x1009);
+    public string? Body => Properties.GetString(PropIds.Body);
+    public byte[]? Html => Properties.GetBinary(PropIds.Html);
+    public byte[]? RtfCompressed => Properties.GetBinary(PropIds.RtfCompressed);
 
     public List<TcRow> Recipients()
     {
@@ -250,16 +250,16 @@ public sealed class PstAttachment
     /// <summary>
     /// When no method is stored, ByValue is assumed.
     /// </summary>
-    public AttachMethod Method => (AttachMethod)(Properties.GetInt32(0x3705) ?? (int)AttachMethod.ByValue);
-    public string FileName => Properties.GetString(0x3707) ?? Properties.GetString(0x3704)
-                              ?? Properties.GetString(0x3001) ?? "attachment";
-    public int Size => Properties.GetInt32(0x0E20) ?? 0;
-    public string? MimeType => Properties.GetString(0x370E);
-    public string? ContentId => Properties.GetString(0x3712);
+    public AttachMethod Method => (AttachMethod)(Properties.GetInt32(PropIds.AttachMethod) ?? (int)AttachMethod.ByValue);
+    public string FileName => Properties.GetString(PropIds.AttachLongFilename) ?? Properties.GetString(PropIds.AttachFilename)
+                              ?? Properties.GetString(PropIds.DisplayName) ?? "attachment";
+    public int Size => Properties.GetInt32(PropIds.AttachSize) ?? 0;
+    public string? MimeType => Properties.GetString(PropIds.AttachMimeTag);
+    public string? ContentId => Properties.GetString(PropIds.AttachContentId);
 
     /// <summary>Attachment bytes for ATTACH_BY_VALUE.</summary>
     public byte[]? Data
-        => Properties.TryGet(0x3701, out var v) && v.Type == PropType.Binary ? v.Data : null;
+        => Properties.TryGet(PropIds.AttachDataBinary, out var v) && v.Type == PropType.Binary ? v.Data : null;
 
     /// <summary>Raw object stream for object attachments that are not embedded messages.</summary>
     public byte[]? ObjectData
@@ -268,7 +268,7 @@ public sealed class PstAttachment
         {
             if (Method == AttachMethod.EmbeddedMessage) return null;
             // For an object value, the first 4 bytes hold the subnode NID that contains the data.
-            if (!Properties.TryGet(0x3701, out var v) || v.Type != PropType.Object || v.Data.Length < 4)
+            if (!Properties.TryGet(PropIds.AttachDataObject, out var v) || v.Type != PropType.Object || v.Data.Length < 4)
                 return null;
             uint nid = BinaryPrimitives.ReadUInt32LittleEndian(v.Data);
             return Node.HasSubnode(nid) ? Node.ReadSubnodeData(nid) : null;
@@ -281,7 +281,7 @@ public sealed class PstAttachment
         {
             // Unlike ObjectData, this does not check Method; any object-typed 0x3701 with a
             // matching subnode is opened as a message.
-            if (!Properties.TryGet(0x3701, out var v) || v.Type != PropType.Object || v.Data.Length < 4)
+            if (!Properties.TryGet(PropIds.AttachDataObject, out var v) || v.Type != PropType.Object || v.Data.Length < 4)
                 return null;
             uint nid = BinaryPrimitives.ReadUInt32LittleEndian(v.Data);
             if (!Node.HasSubnode(nid)) return null;

@@ -126,7 +126,7 @@ public sealed class BlockScanner(NdbReader ndb)
             if (rel < 0 || rel + ps > span.Length) continue;
             var pageSpan = span.Slice(rel, ps);
             var tr = ndb.ReadPageTrailer(pageSpan);                              // self‑describing: type 0x81, wSig from ibFile
-            if (tr.Type != PageType.NBT || tr.TypeRepeat != 0x81 || tr.Sig != PstCrc.Signature((ulong)pos, tr.Bid) || ndb.ComputePageCrc(pageSpan) != tr.Crc) continue;
+            if (tr.Type != PageType.NBT || tr.TypeRepeat != (byte)PageType.NBT || tr.Sig != PstCrc.Signature((ulong)pos, tr.Bid) || ndb.ComputePageCrc(pageSpan) != tr.Crc) continue;
             NdbReader.BTPage page;
             try { page = ndb.ParseBTPage([.. pageSpan], pos); } catch (PstFormatException) { continue; }
             // Only leaf pages hold node entries; interior pages only point at other pages.

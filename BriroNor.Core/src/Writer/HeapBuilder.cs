@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using BriroNor.Core.Ltp;
 
 namespace BriroNor.Core.Writer;
 
@@ -177,7 +178,7 @@ public sealed class HeapBuilder
         }
 
         var first = raw[0];
-        first[2] = 0xEC;
+        first[2] = HeapOnNode.HnSignature;
         first[3] = _clientSig;
         BinaryPrimitives.WriteUInt32LittleEndian(first.AsSpan(4), UserRoot);
         // Block 0 records levels for blocks 0 to 7 in four bytes, two 4-bit levels per byte.
@@ -298,7 +299,7 @@ public sealed class HeapBuilder
         }
 
         var header = new byte[8];
-        header[0] = 0xB5;
+        header[0] = HeapOnNode.ClientBTH;
         header[1] = (byte)keySize;
         header[2] = (byte)dataSize;
         header[3] = (byte)levels;

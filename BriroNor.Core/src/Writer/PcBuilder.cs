@@ -18,7 +18,7 @@ public static class PcBuilder
     {
         node ??= new NodeData();
 
-        var heap = new HeapBuilder(0xBC);
+        var heap = new HeapBuilder(HeapOnNode.ClientPC);
         // The header is reserved first so it gets the first HID in block 0, and UserRoot can point
         // to it before any value items are allocated.
         uint header = heap.ReserveBthHeader();

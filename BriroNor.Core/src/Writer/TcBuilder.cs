@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Linq;
 using BriroNor.Core.Ltp;
+using BriroNor.Core.Messaging;
 using BriroNor.Core.Ndb;
 
 namespace BriroNor.Core.Writer;
@@ -28,7 +29,7 @@ public sealed class TcBuilder
         var seen = new HashSet<ushort>();
         foreach (var c in columns)
         {
-            if (c.Id is 0x67F2 or 0x67F3)
+            if (c.Id is PropIds.LtpRowId or PropIds.LtpRowVer)
                 continue; // added automatically
             if (seen.Add(c.Id)) defs.Add(c);
         }
@@ -45,8 +46,8 @@ public sealed class TcBuilder
         var g1 = defs.Where(t => CellSize(t.Type) == 1).OrderBy(t => t.Value).ToList();
 
         int slot = 0, colIndex = 0;
-        _cols.Add((new PropTag(0x67F2, PropType.Int32), slot, 4, colIndex++)); slot += 4;
-        _cols.Add((new PropTag(0x67F3, PropType.Int32), slot, 4, colIndex++)); slot += 4;
+        _cols.Add((new PropTag(PropIds.LtpRowId, PropType.Int32), slot, 4, colIndex++)); slot += 4;
+        _cols.Add((new PropTag(PropIds.LtpRowVer, PropType.Int32), slot, 4, colIndex++)); slot += 4;
         foreach (var t in g8) { _cols.Add((t, slot, 8, colIndex++)); slot += 8; }
         foreach (var t in g4) { _cols.Add((t, slot, 4, colIndex++)); slot += 4; }
         _end4 = slot;
@@ -69,7 +70,7 @@ public sealed class TcBuilder
     public NodeData Build(SubnodeIds ids, NodeData? node = null)
     {
         node ??= new NodeData();
-        var heap = new HeapBuilder(0x7C);
+        var heap = new HeapBuilder(HeapOnNode.ClientTC);
         // 22 bytes of fixed header, then one 8-byte descriptor per column.
         int infoSize = 22 + 8 * _cols.Count;
 
@@ -169,7 +170,7 @@ public sealed class TcBuilder
 
         // Now place the TCINFO bytes.
         var info = new byte[infoSize];
-        info[0] = 0x7C;
+        info[0] = HeapOnNode.ClientTC;
         info[1] = (byte)_cols.Count;
         BinaryPrimitives.WriteUInt16LittleEndian(info.AsSpan(2), (ushort)_end4);
         BinaryPrimitives.WriteUInt16LittleEndian(info.AsSpan(4), (ushort)_end2);

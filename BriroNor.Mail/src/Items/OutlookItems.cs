@@ -228,7 +228,7 @@ public static class OutlookItems
         var m = NewItem("IPM.Contact", c.Name, c.Notes, c.Modified, c.Categories);
         var p = m.Properties;
 
-        Str(p, 0x3001, c.Name);
+        Str(p, PropIds.DisplayName, c.Name);
         Str(p, GivenName, c.FirstName);
         Str(p, MiddleName, c.MiddleName);
         Str(p, Surname, c.LastName);
@@ -405,7 +405,7 @@ public static class OutlookItems
     public static MessageContent DistributionList(DistributionListInfo list)
     {
         var m = NewItem("IPM.DistList", list.Name, null, list.Modified, list.Categories);
-        Str(m.Properties, 0x3001, list.Name);
+        Str(m.Properties, PropIds.DisplayName, list.Name);
         NamedStr(m, PropertySets.Address, 0x8053, list.Name);   // list name
         // Members without an address type are dropped. The same entry id list feeds both member
         // properties and the checksum, so they stay in step.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using BriroNor.Core.Conversion;
+using BriroNor.Core.Licensing;
 using BriroNor.Mail;
 using BriroNor.Mail.Olm;
 using BriroNor.MailApp;
@@ -14,8 +15,7 @@ namespace BriroNor.Tools.OlmToPst;
 internal sealed class OlmTool : IMailTool
 {
     /// <summary>
-    /// The demo limit of 25 is written into both demo texts, so a change to the item cap must be
-    /// copied here by hand.
+    /// Both demo texts state the demo's item cap, LicenseStatus.DemoItemsPerFolder.
     /// </summary>
     public ToolInfo Info { get; } = new()
     {
@@ -26,9 +26,9 @@ internal sealed class OlmTool : IMailTool
             "of every folder and account, contacts and groups, calendar (with repeating events), " +
             "tasks and notes. Works without Outlook.",
         DemoDescription =
-            "The demo saves the first " + 25 + " items of every folder so you can " +
+            "The demo saves the first " + LicenseStatus.DemoItemsPerFolder + " items of every folder so you can " +
             "check the result in Outlook. The full version saves everything.",
-        DemoShort = "Each saves " + 25 + " items per folder.",
+        DemoShort = "Each saves " + LicenseStatus.DemoItemsPerFolder + " items per folder.",
     };
 
     public string SelectTitle => "Select the Outlook for Mac archive (.olm)";
