@@ -142,7 +142,7 @@ public sealed class TcBuilder
         if (_rows.Count > 0)
         {
             long total = (long)_rows.Count * _rowSize;
-            if (total <= 3580)
+            if (total <= HeapBuilder.MaxItemSize)
             {
                 var flat = new byte[total];
                 for (int i = 0; i < rows.Count; i++) rows[i].CopyTo(flat, i * _rowSize);
@@ -152,19 +152,19 @@ public sealed class TcBuilder
             {
                 // Rows never straddle blocks: with a 40-byte row, 204 rows use 8160 bytes and the
                 // remaining 16 stay zero.
-                int pack = 8176 / _rowSize;
-                var rows8176 = new NodeData();
+                int pack = NodeData.MaxBlockData / _rowSize;
+                var matrix = new NodeData();
                 for (int i = 0; i < rows.Count; i += pack)
                 {
                     int n = Math.Min(pack, rows.Count - i);
                     // Every block except the last is padded to the full 8176 bytes; the last is
                     // cut to its rows.
-                    byte[] block = new byte[(i + n >= rows.Count) ? n * _rowSize : 8176];
+                    byte[] block = new byte[(i + n >= rows.Count) ? n * _rowSize : NodeData.MaxBlockData];
                     for (int k = 0; k < n; k++) rows[i + k].CopyTo(block, k * _rowSize);
-                    rows8176.Blocks.Add(block);
+                    matrix.Blocks.Add(block);
                 }
                 matrixHnid = ids.Next(NidType.Ltp);
-                node.AddSubnode(matrixHnid, rows8176);
+                node.AddSubnode(matrixHnid, matrix);
             }
         }
 
